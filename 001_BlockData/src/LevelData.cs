@@ -24,6 +24,7 @@ namespace BlockData
         public const int ThreadAffinityUpdate = 3;//SUPER IMPORTANT!!! Level has shared state with player
         public const int ThreadAffinityRebuild1 = 4;
         public const int ThreadAffinityRebuild2 = 5;
+        public const int THREADS_COUNT = 4;
         
         public static LevelData Current;
         public static bool ReadyForDisplay
@@ -351,7 +352,7 @@ namespace BlockData
         }//method
 
         public bool worldDataReady = false;//original reader task may be runing in a different thread
-        private static ReadCB ReadCallback;
+        public static ReadCB ReadCallback;
         public BuildMessageCallback buildMessageCB;
 
         public static GraphicsDevice Device;

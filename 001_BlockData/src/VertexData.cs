@@ -70,7 +70,7 @@ namespace BlockData
 					// Create a new vertex buffer accomodated to the current size of unconverted data
 					chunk.VBIs_Updated.AllocateFor(this, CurrentVertexCount);
 					// Copy
-					chunk.VBIs_Updated.VB.SetData<Block.VertexBaking>(VertexData.VertexData, i, CurrentVertexCount);
+					chunk.VBIs_Updated.VB?.SetData<Block.VertexBaking>(VertexData.VertexData, i, CurrentVertexCount);
 				}
 				// Called even for empty chunks so every chunk swaps to its updated buffers.
 				chunk.SwitchVBI();
