@@ -19,11 +19,11 @@ namespace Melradex.Audio
         {
             music = MelradexGame.ContentManager.Load<SoundEffect>(folder + "/" + bank).CreateInstance();
             music.IsLooped = true;
-            music.Volume = Muted ? 0 : 1;
+            music.Volume = 0;
             music.Play();
         }
 
-        /// <summary>Fades the music in or out over 20 frames when Muted changes.</summary>
+        /// <summary>Fades the music in (from the start) or out over 20 frames, following Muted.</summary>
         public static void Update()
         {
             if (music != null)

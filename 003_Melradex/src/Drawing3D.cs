@@ -16,7 +16,7 @@ namespace Melradex
 
         public static RenderTarget2D NewRenderTarget(int width, int height, int multiSampleCount)
         {
-            return new RenderTarget2D(MelradexGame.Draw2D.Device, width, height, false, SurfaceFormat.Color, DepthFormat.Depth24Stencil8, multiSampleCount, RenderTargetUsage.PreserveContents);
+            return new RenderTarget2D(MelradexGame.Draw2D.Device, width, height, false, SurfaceFormat.Color, DepthFormat.Depth24Stencil8, multiSampleCount, RenderTargetUsage.DiscardContents);
         }
 
         public static Vector2 WorldToScreenPos(Vector3 position)

@@ -287,7 +287,7 @@ namespace Melradex
 
                 if (isRow)
                 {
-                    light = 0.6f + 0.4f * transition.X;
+                    light = 0.7f + 0.3f * transition.X;
                     move.X = transition.X * 0.5f - (1 - transition.Y) * 2;
                 }
                 else if (moves)

@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Diagnostics;
 using System.Linq;
 using System.Reflection;
@@ -43,8 +44,11 @@ namespace Melradex
         readonly ThreadTaskDelegate loadPermanentThings;
         static float splashShown = 1, splashBar;
         static readonly Stopwatch frameStart = Stopwatch.StartNew();
-        static readonly Action runQueuedGpuCalls = (Action)Delegate.CreateDelegate(typeof(Action), typeof(Game).Assembly
-            .GetType("Microsoft.Xna.Framework.Threading").GetMethod("Run", BindingFlags.Static | BindingFlags.NonPublic));
+        static readonly Stopwatch sinceLastGpuCall = Stopwatch.StartNew();
+        // MonoGame's internal queue of GPU calls made by other threads, and the method running it.
+        static readonly Type threading = typeof(Game).Assembly.GetType("Microsoft.Xna.Framework.Threading");
+        static readonly Action runQueuedGpuCalls = (Action)Delegate.CreateDelegate(typeof(Action), threading.GetMethod("Run", BindingFlags.Static | BindingFlags.NonPublic));
+        static readonly ICollection queuedGpuCalls = (ICollection)threading.GetField("_queuedActions", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
 
         /// <summary>
         /// The four flags after fullscreen are accepted and ignored: no caller shows what they
@@ -114,16 +118,22 @@ namespace Melradex
         /// <summary>
         /// DesktopGL runs the GPU calls of worker threads (loaders, chunk rebuilds) on this thread
         /// once per loop only, each worker waiting meanwhile; so the time left before the next
-        /// fixed-step frame is spent running them rather than sleeping.
+        /// fixed-step frame is spent running them as they come rather than sleeping. A worker
+        /// that has just made one soon makes the next, so the wait is short for 2 ms after a call.
         /// </summary>
         protected override void EndDraw()
         {
             base.EndDraw();
             while (frameStart.Elapsed < TargetElapsedTime - TimeSpan.FromMilliseconds(2))
-            {
-                runQueuedGpuCalls();
-                System.Threading.Thread.Sleep(1);
-            }
+                if (queuedGpuCalls.Count > 0)
+                {
+                    runQueuedGpuCalls();
+                    sinceLastGpuCall.Restart();
+                }
+                else if (sinceLastGpuCall.ElapsedMilliseconds < 2)
+                    System.Threading.Thread.Yield();
+                else
+                    System.Threading.Thread.Sleep(1);
         }
 
         /// <summary>Engine part of the frame; the game calls it only once the content is loaded.</summary>

@@ -1,7 +1,7 @@
 using Melradex;
 using Microsoft.Xna.Framework;
 using BlockData;
-using SpecialBlocks;
+using Vertex = BlockBase.SpecialBlocks.Vertex;
 
 namespace BlockBase
 {
@@ -50,7 +50,7 @@ namespace BlockBase
             this.turnSens = Utils.RandomBool;
             // Lower slots prefer closer range: the 1000..4000 lerp scaled by 0.05 gives 50 to just
             // under 200 units.
-            preferredDistance = MathHelper.Lerp(1000, 4000, player.Index * 1f / Player.MaxSlots) * 0.05f;
+            preferredDistance = MathHelper.Lerp(1000, 4000, player.Index * 1f / Player.MaxPlayers) * 0.05f;
         }
 
         /// <summary>
@@ -186,7 +186,7 @@ namespace BlockBase
                     // the bot itself.
                     for (int p = 0; p <= 5; p++)
                     {
-                        target = Player.Instances[Utils.Random.Next(Player.MaxSlots)];
+                        target = Player.Instances[Utils.Random.Next(Player.MaxPlayers)];
                         if (target.Index != player.Index && (!Updates.IsIntro || !target.IsTheLocalPlayer) && target.Index != targetPlayer)
                             break;
                     }

@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.Linq;
 using Melradex;
-using Melradex.Utils;
 using Melradex.Threading;
 using Melradex.Audio;
 using Melradex.GamerServices;

@@ -8,6 +8,7 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using BlockData;
 using BlockShader;
+using BlockType = BlockData.Block.Type;
 
 namespace BlockBase
 {

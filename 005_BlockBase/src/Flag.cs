@@ -1,7 +1,6 @@
 using System;
 
 using Melradex;
-using Melradex.Utils;
 
 using Microsoft.Xna.Framework.Graphics;
 

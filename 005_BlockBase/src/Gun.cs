@@ -849,4 +849,9 @@ namespace BlockBase
             return MathHelper.SmoothStep(0f, 1f, (type == g ? this.transition : (previous == g ? 1f - this.transition : 0f)));
         }
     }
+
+    /// <summary>
+    /// Vehicle part whose orientation aims the cannon.
+    /// </summary>
+    static class Mask { public const int CUANNON = Tank.IndexCannon; }
 }

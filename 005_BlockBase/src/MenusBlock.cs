@@ -1117,7 +1117,7 @@ namespace BlockBase
 
                 MelradexGame.Draw2D.Device.SetRenderTarget(actualRenderTarget);
                 MelradexGame.Draw2D.Device.Clear(Color.Transparent);
-                SB.Begin(SpriteSortMode.BackToFront, BlendState.AlphaBlend);
+                SB.Begin(SpriteSortMode.Deferred, BlendState.AlphaBlend);
 
                 // The exception is held until SpriteBatch.End and the render-target reset have
                 // run, so a failure does not leave the device bound to this panel's target. It is
@@ -1481,14 +1481,14 @@ namespace BlockBase
                 if(this.FullTransparent)
                 {
                     SB.End();
-                    SB.Begin(SpriteSortMode.BackToFront, BlendState.Opaque);
+                    SB.Begin(SpriteSortMode.Deferred, BlendState.Opaque);
                     SB.Draw(
                         Melradex.MelradexGame.Draw2D.BlankTex, 
                         new Rectangle(target.X + borderWidth, target.Y + 2, target.Width - (borderWidth * 2), target.Height - 4),
                         Color.Transparent);
 
                     SB.End();
-                    SB.Begin(SpriteSortMode.BackToFront, BlendState.AlphaBlend);
+                    SB.Begin(SpriteSortMode.Deferred, BlendState.AlphaBlend);
                 }
             }
         }
@@ -2335,7 +2335,7 @@ namespace BlockBase
                         Draws.HUDoverlayCardinals = Melradex.Drawing3D_V2.NewRenderTarget(500, 80);
                         MelradexGame.Draw2D.Device.SetRenderTarget(BlockBase.Draws.HUDoverlayCardinals);
                         MelradexGame.Draw2D.Device.Clear(Color.Transparent);
-                        SB.Begin(SpriteSortMode.BackToFront, BlendState.AlphaBlend);
+                        SB.Begin(SpriteSortMode.Deferred, BlendState.AlphaBlend);
 
                         int X = BlockBase.Draws.HUDoverlayCardinals.Width / 8;
                         int sizeX = X / 2;
@@ -2369,7 +2369,7 @@ namespace BlockBase
                         Draws.HUDoverlayVertical = Melradex.Drawing3D_V2.NewRenderTarget(80, 700);
                         MelradexGame.Draw2D.Device.SetRenderTarget(BlockBase.Draws.HUDoverlayVertical);
                         MelradexGame.Draw2D.Device.Clear(Color.Transparent);
-                        SB.Begin(SpriteSortMode.BackToFront, BlendState.AlphaBlend);
+                        SB.Begin(SpriteSortMode.Deferred, BlendState.AlphaBlend);
 
                         int Y = BlockBase.Draws.HUDoverlayVertical.Height / 17;
                         int sizeY = Y / 2;
@@ -2436,7 +2436,7 @@ namespace BlockBase
                     MelradexGame.Draw2D.Device.SetRenderTarget(Render);
                     MelradexGame.Draw2D.Device.Clear(Color.Transparent);
 
-                    SB.Begin(SpriteSortMode.BackToFront, BlendState.AlphaBlend);
+                    SB.Begin(SpriteSortMode.Deferred, BlendState.AlphaBlend);
 
                     int cellToRender = 0;
 

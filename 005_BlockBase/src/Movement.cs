@@ -11,7 +11,7 @@ using BlockData;
 
 using Melradex;
 
-using MenusBlock;
+using RenderCallbacks = BlockBase.MenusBlock.RenderCallbacks;
 
 namespace BlockBase
 {
@@ -457,7 +457,7 @@ namespace BlockBase
 
             if (player.IsTheLocalPlayer)
             {
-                bool OutsideGame = Melradex.QuakeCam.Enabled || MenusBlock.GUI.Menus.Enabled || Input.GameplayInputDisabled;
+                bool OutsideGame = Melradex.QuakeCam.Enabled || GUI.Menus.Enabled || Input.GameplayInputDisabled;
 
 				if(!OutsideGame)
                 {

@@ -3,7 +3,7 @@ using Microsoft.Xna.Framework;
 using Melradex;
 using BlockData;
 using System.Collections.Generic;
-using SpecialBlocks;
+using Vertex = BlockBase.SpecialBlocks.Vertex;
 
 namespace BlockBase
 {

@@ -17,7 +17,7 @@ namespace BlockBase
         public static void LoadContent()
         {
             Melradex.Networking.Utils.Initialize(DefaultSessionType,
-                Player.MaxSlots, 3, true, true, true,
+                Player.MaxPlayers, 3, true, true, true,
                 GamerJoined, GamerLeft,
                 SessionEnded, CreatedOrJoined_Serial, null, UpdateState_Serial);
 

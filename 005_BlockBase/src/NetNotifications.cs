@@ -2,7 +2,6 @@ using Melradex;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Net;
-using Updates;
 using BlockData;
 
 namespace BlockBase

@@ -5,7 +5,7 @@ using Melradex;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Net;
-using Updates;
+using Time = BlockBase.Updates.Time;
 using System.Collections.Generic;
 
 namespace BlockBase

@@ -3,7 +3,7 @@ using Melradex;
 using Microsoft.Xna.Framework.Net;
 using Microsoft.Xna.Framework;
 using BlockData;
-using SpecialBlocks;
+using Vertex = BlockBase.SpecialBlocks.Vertex;
 
 namespace BlockBase
 {

@@ -8,6 +8,7 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Net;
 using Microsoft.Xna.Framework.GamerServices;
 using MelradexDataTypes;
+using BlockData;
 namespace BlockBase
 {
 	public class NetUpdate
@@ -61,7 +62,7 @@ namespace BlockBase
 			var localGamer = Player.LocalPlayer.NetPlayer.NetGamer;
 			
 			// Nothing runs until the state is known and the local gamer exists.
-			if (currentState == NetGame.StateT.Undefined || localGamer == null)
+			if (currentState == NetGame.StateT.None || localGamer == null)
 				return;
 
 			SyncProperties (currentState);

@@ -10,7 +10,6 @@ using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using MelradexDataTypes;
-using BlockBase.Particle;
 using Microsoft.Xna.Framework.GamerServices;
 using BlockData;
 namespace BlockBase

@@ -123,9 +123,9 @@ namespace BlockBase
             BlockAudio.PlaySFX(BlockAudio.SFXid.ExplosionRocket, blockExplosionCenter.ToVector3);
             LevelData.RecentExplosions.AddExplosion_Parallel(blockExplosionCenter);
 
-            // Exploded blocks are appended to this per-frame list; its name warns it must not be
+            // Exploded blocks are appended to this per-frame list; it must not be
             // modified elsewhere while parallel updates run.
-            var newExplodedBlocksActuallyExactlyExplodedAndNew = Updates.BlocksDetectedExplodedToRemove_CurrentFrame_GrowingTooBigWillCrash_DoNotModifyWhileParallel;
+            var newExplodedBlocksActuallyExactlyExplodedAndNew = Updates.BlocksDetectedExplodedToRemove;
             // Debris is spawned only if the blast is inside the camera frustum and either within
             // 100 units of the camera or particle load allows it.
             bool ExplodedBlocksAreVisible = (Vector3.Distance(blockExplosionCenter.ToVector3, Melradex.MelradexGame.Instance.Camera.Pos) < 100f || ParticleBlocks.LoadLowEnoughForExplodingBlocks) && Melradex.MelradexGame.Instance.Camera.Frustum.Contains(blockExplosionCenter.ToVector3) != ContainmentType.Disjoint;

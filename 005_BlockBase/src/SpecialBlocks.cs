@@ -4,7 +4,7 @@ using Microsoft.Xna.Framework.Graphics;
 using BlockData;
 using BlockShader;
 using Melradex;
-using Updates;
+using Time = BlockBase.Updates.Time;
 
 namespace BlockBase
 {

@@ -1037,4 +1037,9 @@ namespace BlockBase
             public static IndexBuffer IB;
         }
     }
+
+    /// <summary>
+    /// Player slots of the vehicle shader and its instance buffer.
+    /// </summary>
+    static class MaximumMajiastick { public const int PlayersMaxCount = Player.MaxPlayers; }
 }

@@ -1,4 +1,3 @@
-using Melradex.Utils;
 
 namespace BlockBase
 {

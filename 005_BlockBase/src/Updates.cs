@@ -20,6 +20,11 @@ namespace BlockBase
 
         public const bool DebugFreezeTime = false;
 
+        /// <summary>
+        /// Vehicle parts whose orientation MovementState keeps (Tank.IndexTurret, Tank.IndexCannon), and the shotgun bullet's special-block type.
+        /// </summary>
+        public enum MeshIdentifier { GunShotgunBullet = (int)SpecialBlocks.Vertex.Type.ShotgunProjectile, TurretHigh = Tank.IndexTurret, Guns = Tank.IndexCannon }
+
         public static bool DeferredExit = false;
         public static ManagedThread ThreadSave;
 
@@ -144,18 +149,30 @@ namespace BlockBase
             LevelData.Load_SetThreadedEvent(CurrentLevelIndex);
         }
 
+        /// <summary>
+        /// Runs the GPU calls worker threads have queued for the main thread. MonoGame DesktopGL runs
+        /// them only between two frames and keeps each calling worker waiting until then, so the main
+        /// thread must run them itself while it waits for such a worker.
+        /// </summary>
+        static readonly Action RunQueuedGpuCalls = (Action)Delegate.CreateDelegate(typeof(Action), typeof(Microsoft.Xna.Framework.Game).Assembly
+            .GetType("Microsoft.Xna.Framework.Threading").GetMethod("Run", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic));
+
         public static void SynchronizeBeforeWorldChange_Serial(bool disposeGraphicsResources)
         {
             LevelEnvironment.WaterDitheredReady = false;
             
             // The same lock the parallel update loop holds, so the block lists are never reset in
-            // the middle of that loop.
-            lock (LevelData.ReLoadLock)
+            // the middle of that loop. That loop may be waiting inside it for a GPU call queued for
+            // this thread, so the queued calls are run while the lock is awaited.
+            while (!System.Threading.Monitor.TryEnter(LevelData.ReLoadLock))
+                RunQueuedGpuCalls();
+            try
             {
                 SpecialBlocks.Reset_Serial();
                 ParticleBlocks.Reset_Serial();
                 HiderBlocks.Reset_Serial();
             }
+            finally { System.Threading.Monitor.Exit(LevelData.ReLoadLock); }
 
             lock (LevelData.RecentExplosions.Data)
             {
@@ -165,9 +182,10 @@ namespace BlockBase
             // When writing to the switcher, it could still be rendering (at end of frame when current is already false). When that is the case, we wait for it to finish rendering.
             ChunkRebuild.RebuildThread.ResettingWorld = true;
             // Busy-waits until no rebuild thread is still working. ResettingWorld stays set for
-            // the whole wait.
+            // the whole wait. The rebuild threads' GPU reads and uploads are run from here meanwhile.
             do
             {
+                RunQueuedGpuCalls();
             }
             while (ChunkRebuild.RebuildThread.AnyThreadWorking);
             ChunkRebuild.RebuildThread.ResettingWorld = false;
@@ -368,7 +386,7 @@ namespace BlockBase
                             {
                                 float ratio = Utils.RandomRatio;
                                 ParticleBlocks.Add_Parallel(SpecialBlocks.Vertex.NewExplodingBlock(Point3D.ConvertFromFloat(p.Movement.StateDisplay.position + Vector3.Up * Tank.BoundUp + Utils.MoveInCircle3D_XZ(ratio) * Tank.BoundUp / 3),
-                                    (Vector3.Up * 3 - Utils.MoveInCircle3D_XZ(ratio)) * Tank.BoundUp * 10, Block.Type.ExplodingParticle, ratio, 16));
+                                    (Vector3.Up * 3 - Utils.MoveInCircle3D_XZ(ratio)) * Tank.BoundUp * 10, Block.Type.ExplodingParticle, ratio, 16, 0));
                             }
                         }
                     }
