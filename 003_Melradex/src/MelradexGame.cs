@@ -33,9 +33,13 @@ namespace Melradex
         public static GameTime gameTime { get; private set; }
         public static int CurrentFrame { get; private set; }
         public static float FrameTimeSeconds { get; private set; }
-        public static Rectangle Viewport { get; private set; }
-        public static Vector2 ViewportSize { get; private set; }
-        public static Point ViewportSizePoint { get; private set; }
+        /// <summary>
+        /// The device's viewport: the back buffer, or the render target set (as in XNA); other
+        /// threads than the main one get the back buffer's.
+        /// </summary>
+        public static Rectangle Viewport { get { return Environment.CurrentManagedThreadId == mainThreadId ? Instance.GraphicsDevice.Viewport.Bounds : backBuffer; } }
+        public static Vector2 ViewportSize { get { return ViewportSizePoint.ToVector2(); } }
+        public static Point ViewportSizePoint { get { return Viewport.Size; } }
         public static Texture2D splashTex, splashLoadBG, splashLoadInside;
         public static bool DebugInfoOverrideSpriteBatch { get; set; }
 
@@ -43,6 +47,8 @@ namespace Melradex
 
         readonly ThreadTaskDelegate loadPermanentThings;
         static float splashShown = 1, splashBar;
+        static Rectangle backBuffer;
+        static int mainThreadId;
         static readonly Stopwatch frameStart = Stopwatch.StartNew();
         static readonly Stopwatch sinceLastGpuCall = Stopwatch.StartNew();
         // MonoGame's internal queue of GPU calls made by other threads, and the method running it.
@@ -96,10 +102,8 @@ namespace Melradex
 
         protected override void LoadContent()
         {
-            PresentationParameters pp = GraphicsDevice.PresentationParameters;
-            Viewport = new Rectangle(0, 0, pp.BackBufferWidth, pp.BackBufferHeight);
-            ViewportSizePoint = new Point(pp.BackBufferWidth, pp.BackBufferHeight);
-            ViewportSize = ViewportSizePoint.ToVector2();
+            backBuffer = GraphicsDevice.Viewport.Bounds;
+            mainThreadId = Environment.CurrentManagedThreadId;
             FrameTimeSeconds = (float)TargetElapsedTime.TotalSeconds;
             Draw2D = new Drawing2D(GraphicsDevice, Content);
             splashTex = Content.Load<Texture2D>("Splash/Splash");

@@ -11,7 +11,8 @@ namespace BlockBase
     /// A block on a chunk border is registered with each chunk it dirties; once one of them is
     /// rebuilt, the other's old mesh still lacks the faces that the removal exposed. Each block is
     /// drawn as a cube a bit smaller than a block, hidden inside an old mesh that still holds the
-    /// block, and filling the hole otherwise.
+    /// block, and filling the hole otherwise. A rebuild holds the blocks taken from the chunk's
+    /// waiting list when it was launched; those still waiting are kept for the next one.
     /// </summary>
     public class HiderBlocks
     {
@@ -19,11 +20,11 @@ namespace BlockBase
         {
             public Block.BlockAndColor Block;
             public Chunk Chunk;
-            public int Frame;
         }
 
         /// <summary>
-        /// Filled by the parallel update, emptied by the rebuild threads: only used under its own lock.
+        /// Filled by the parallel update, emptied by the rebuild threads: only used under its own lock,
+        /// taken inside the lock of the chunk's waiting list when both are needed.
         /// </summary>
         static readonly List<RemovedBlock> Registered = new List<RemovedBlock>();
         /// <summary>
@@ -45,21 +46,29 @@ namespace BlockBase
             ToDraw.Clear();
         }
 
+        /// <summary>
+        /// Called just after the block joined the chunk's waiting list; a launch that has taken it
+        /// since then already rebuilds it.
+        /// </summary>
         public static void RegisterRemovedBlock(ref Block.BlockAndColor block, Chunk chunk)
         {
-            lock (Registered)
-                Registered.Add(new RemovedBlock { Block = block, Chunk = chunk, Frame = MelradexGame.CurrentFrame });
+            Point3D position = block.Position;
+            lock (chunk.RemovedBlocksSinceRebuildLaunch)
+                if (chunk.RemovedBlocksSinceRebuildLaunch.Exists(b => b.Position == position))
+                    lock (Registered)
+                        Registered.Add(new RemovedBlock { Block = block, Chunk = chunk });
         }
 
         /// <summary>
-        /// Called once the rebuilt mesh of the chunk is uploaded. Blocks registered up to the frame
-        /// that rebuild was launched on are in it; later ones wait for the next rebuild.
+        /// Called once the rebuilt mesh of the chunk is uploaded: the chunk's blocks no longer
+        /// waiting were in it (the launch frame is not needed).
         /// </summary>
         public static void DiscardRemovedBlocks(Chunk chunk, ref int rebuildLaunchFrame)
         {
-            int launchFrame = rebuildLaunchFrame;
-            lock (Registered)
-                Registered.RemoveAll(r => ReferenceEquals(r.Chunk, chunk) && r.Frame <= launchFrame);
+            List<Block.BlockAndColor> waiting = chunk.RemovedBlocksSinceRebuildLaunch;
+            lock (waiting)
+                lock (Registered)
+                    Registered.RemoveAll(r => ReferenceEquals(r.Chunk, chunk) && !waiting.Exists(b => b.Position == r.Block.Position));
         }
 
         public static void StartFrame()

@@ -22,7 +22,7 @@ namespace BlockBase
         private static bool enabled = false;
 
         // for async loading
-        private static int deferredIndex;
+        private static int deferredIndex = Updates.IntroLevelIndex;
 
         public static bool Enabled { get { return enabled; } }
 

@@ -445,8 +445,7 @@ namespace BlockBase
                         LookSensitivity = Math.Max(1, newValue.Value) / 256f;
                     }
                     
-                    // Converts back to a 0..256 integer so it fits the save byte. A full 256 would
-                    // wrap to 0 when cast to a byte in SaveCB.
+                    // Converts back to a 0..256 integer; SaveCB stores a full 256 as 255.
                     return (int) (LookSensitivity * 256);
                 }
             }
@@ -983,7 +982,7 @@ namespace BlockBase
                 }
                 toSave[Tank.RobotAllColors.Length] = (byte)RenderCallbacks.Options.ValueMusic(null);
                 toSave[Tank.RobotAllColors.Length + 1] = (byte)RenderCallbacks.Options.ValueYaxis(null);
-                toSave[Tank.RobotAllColors.Length + 2] = (byte)RenderCallbacks.Options.ValueLookSensitivity(null);
+                toSave[Tank.RobotAllColors.Length + 2] = (byte)Math.Min(byte.MaxValue, RenderCallbacks.Options.ValueLookSensitivity(null));
 
                 Melradex.Storage.Save(toSave);
             }
@@ -1117,7 +1116,7 @@ namespace BlockBase
 
                 MelradexGame.Draw2D.Device.SetRenderTarget(actualRenderTarget);
                 MelradexGame.Draw2D.Device.Clear(Color.Transparent);
-                SB.Begin(SpriteSortMode.Deferred, BlendState.AlphaBlend);
+                SB.Begin(SpriteSortMode.Immediate, BlendState.AlphaBlend);
 
                 // The exception is held until SpriteBatch.End and the render-target reset have
                 // run, so a failure does not leave the device bound to this panel's target. It is
@@ -2436,7 +2435,7 @@ namespace BlockBase
                     MelradexGame.Draw2D.Device.SetRenderTarget(Render);
                     MelradexGame.Draw2D.Device.Clear(Color.Transparent);
 
-                    SB.Begin(SpriteSortMode.Deferred, BlendState.AlphaBlend);
+                    SB.Begin(SpriteSortMode.Immediate, BlendState.AlphaBlend);
 
                     int cellToRender = 0;
 

@@ -100,7 +100,7 @@ namespace BlockBase
                             // Names are cut to 17 characters. The text starts at (10 + w) * 2,
                             // past the host icon and the picture.
                             MenusBlock.DrawStringOutlined(hostStr.Substring(0, Math.Min(17, hostStr.Length)), MelradexGame.Draw2D.Font,
-                                new Vector2((10 + w) * 2, atY), (p.IsTheLocalPlayer) ? Color.Gold : Color.White, 1f, 2);
+                                new Vector2((10 + w) * 2, atY), (p.IsTheLocalPlayer) ? Color.Gold : Color.White, 1f, 2, false);
 
 
                             atY += w;
@@ -168,7 +168,7 @@ namespace BlockBase
                     {
                         if (p.NetPlayer.NetGamer == null || NetGamerNoLongerPresent(p.NetPlayer.NetGamer.Id))
                         {
-                            NetNotifications.RegisterLeft(p, Utils.SafeNetName(p.NetPlayer.NetGamer.Gamertag));
+                            NetNotifications.RegisterLeft(p, Utils.SafeNetName(p.NetPlayer.NetGamer?.Gamertag));
                             p.NetPlayer.Dissociate();
                         }
                     }

@@ -183,7 +183,7 @@ namespace BlockBase
                 Type type = Type.Scores;
                 while (Enum.IsDefined(typeof(Type), type))
                 {
-                    MenusBlock.DrawStringOutlined(Label(type), Font(type), pos, Color.White, 1, 2);
+                    MenusBlock.DrawStringOutlined(Label(type), Font(type), pos, Color.White, 1, 2, false);
                     SourceRects[(int)type] = new Rectangle(0, (int)pos.Y, Render.Width, MelradexGame.Draw2D.FontTitle.LineSpacing);
                     type = (Type)((int)type + 1);
                     pos.Y += MelradexGame.Draw2D.FontTitle.LineSpacing;
@@ -191,7 +191,7 @@ namespace BlockBase
                 const int MaxWidth = 7;// names
                 for (int i = 1; i <= MaxWidth; i++)
                 {
-                    MenusBlock.DrawStringOutlined(Bot.Name(i), MelradexGame.Draw2D.FontTitle, pos, Color.White, ValueScale, 2);
+                    MenusBlock.DrawStringOutlined(Bot.Name(i), MelradexGame.Draw2D.FontTitle, pos, Color.White, ValueScale, 2, false);
                     SourceRects[(int)type] = new Rectangle(0, (int)pos.Y, Render.Width, MelradexGame.Draw2D.FontTitle.LineSpacing);
                     type = (Type)((int)type + 1);
                     pos.Y += MelradexGame.Draw2D.FontTitle.LineSpacing;
@@ -207,7 +207,7 @@ namespace BlockBase
             public static void DrawBot(int botIndex, Vector2 pos)
             {
                 if (Player.Instances[botIndex].IsTheLocalPlayer)
-                    MenusBlock.DrawStringOutlined(Player.LocalPlayerGamerTag, MelradexGame.Draw2D.FontTitle, pos, Color.Gold, ValueScale, 2);
+                    MenusBlock.DrawStringOutlined(Player.LocalPlayerGamerTag, MelradexGame.Draw2D.FontTitle, pos, Color.Gold, ValueScale, 2, false);
                 else
                     MenusBlock.SB.Draw(Render, pos, SourceRects[(int)Type.RateUnits + botIndex], Color.White);
             }

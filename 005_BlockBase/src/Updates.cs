@@ -274,6 +274,8 @@ namespace BlockBase
 
 
             MelradexGame.Debug_TimeRuler_BeginMark(timerulerSerialMovement, Color.Blue);
+            // Players move only once the deferred reset has placed them in the level.
+            if (!DeferredReset)
             foreach (Player p in Player.Instances)
             {
                 p.UpdateSerial(enableMouseCapture);

@@ -54,7 +54,8 @@ namespace ContentGen
 
         #region Textures
         /// <summary>
-        /// Flat placeholders at the sizes the code expects (RGBA). UI/voxelAtlas has one material colour
+        /// Flat placeholders at the sizes the code expects (RGBA); Splash/LoadBG is the frame drawn over the
+        /// load bar's fill, so its middle is transparent. UI/voxelAtlas has one material colour
         /// per row (Draws.BlockColors), side | top | bottom columns shaded 0.85 | 1 | 0.7.
         /// </summary>
         static void Textures(string dir)
@@ -63,24 +64,24 @@ namespace ContentGen
             Png(dir, "UI/HUDhitDirection", 256, 256, 0xFF202060);
             Png(dir, "UI/HUDreloadBG", 64, 64, 0xFFFFFF40);
             Png(dir, "UI/HUDreloadFG", 64, 64, 0xFFFFFFA0);
-            Png(dir, "UI/gunBG", 400, 40, 0x283040D0);
+            Png(dir, "UI/gunBG", 400, 39, 0x283040D0);
             Png(dir, "UI/MyFace", 64, 64, 0xC08060FF);
             Png(dir, "UI/IconHost", 32, 32, 0xFFD700FF);
             Png(dir, "UI/IconMic", 32, 32, 0x40C040FF);
             Png(dir, "UI/AutoLockIcon", 64, 64, 0xFFFFFFA0);
-            Png(dir, "UI/IconMG", 400, 40, 0x506070FF);
-            Png(dir, "UI/IconShotgun", 400, 40, 0x705040FF);
-            Png(dir, "UI/IconSniper", 400, 40, 0x407050FF);
+            Png(dir, "UI/IconMG", 400, 39, 0x7090B0FF);
+            Png(dir, "UI/IconShotgun", 400, 39, 0xB08050FF);
+            Png(dir, "UI/IconSniper", 400, 39, 0x60A070FF);
             Png(dir, "UI/BoxArtBlocksAndTanks", 320, 240, 0x3060A0FF);
             Png(dir, "UI/BoxArtBlocksAndBigRobots", 320, 240, 0xA03030FF);
             Png(dir, "UI/BoxArtBlocksEditor", 320, 240, 0x30A050FF);
-            Png(dir, "UI/controlsBLOCK4", 600, 340, 0x202830E0);
+            Png(dir, "UI/controlsBLOCK4", 760, 680, 0x202830E0);
             Png(dir, "UI/GameNameBlock4", 400, 100, 0xE0A020FF);
             Png(dir, "UI/LevelThumb0", 256, 144, 0x008C00FF);
             Png(dir, "UI/LevelThumb1", 256, 144, 0xFFB93AFF);
             Png(dir, "UI/LevelThumb2", 256, 144, 0x606060FF);
             Png(dir, "Splash/Splash", 512, 256, 0x10305CFF);
-            Png(dir, "Splash/LoadBG", 400, 24, 0x303030FF);
+            Png(dir, "Splash/LoadBG", 400, 24, 0, (x, y) => x < 2 || x > 397 || y < 2 || y > 21 ? 0x808080FFu : 0);
             Png(dir, "Splash/LoadInside", 400, 24, 0xE0E0E0FF);
             uint[] rows = { 0xFFB93A, 0x008C00, 0x3CB371, 0xFFFFFF, 0x734512, 0x007700, 0x805214, 0x000000,
                 0xFF1600, 0xFFA200, 0x262626, 0x888888, 0xFF8800, 0x005DFF, 0xAD0600, 0xFF00FE };
