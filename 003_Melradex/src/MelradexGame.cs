@@ -120,6 +120,15 @@ namespace Melradex
         }
 
         /// <summary>
+        /// Runs the GPU calls that worker threads have queued for the main thread, for a main thread
+        /// that must wait for such a worker.
+        /// </summary>
+        public static void RunQueuedGpuCalls()
+        {
+            runQueuedGpuCalls();
+        }
+
+        /// <summary>
         /// DesktopGL runs the GPU calls of worker threads (loaders, chunk rebuilds) on this thread
         /// once per loop only, each worker waiting meanwhile; so the time left before the next
         /// fixed-step frame is spent running them as they come rather than sleeping. A worker

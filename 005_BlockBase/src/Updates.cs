@@ -149,14 +149,6 @@ namespace BlockBase
             LevelData.Load_SetThreadedEvent(CurrentLevelIndex);
         }
 
-        /// <summary>
-        /// Runs the GPU calls worker threads have queued for the main thread. MonoGame DesktopGL runs
-        /// them only between two frames and keeps each calling worker waiting until then, so the main
-        /// thread must run them itself while it waits for such a worker.
-        /// </summary>
-        static readonly Action RunQueuedGpuCalls = (Action)Delegate.CreateDelegate(typeof(Action), typeof(Microsoft.Xna.Framework.Game).Assembly
-            .GetType("Microsoft.Xna.Framework.Threading").GetMethod("Run", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic));
-
         public static void SynchronizeBeforeWorldChange_Serial(bool disposeGraphicsResources)
         {
             LevelEnvironment.WaterDitheredReady = false;
@@ -165,7 +157,7 @@ namespace BlockBase
             // the middle of that loop. That loop may be waiting inside it for a GPU call queued for
             // this thread, so the queued calls are run while the lock is awaited.
             while (!System.Threading.Monitor.TryEnter(LevelData.ReLoadLock))
-                RunQueuedGpuCalls();
+                MelradexGame.RunQueuedGpuCalls();
             try
             {
                 SpecialBlocks.Reset_Serial();
@@ -185,7 +177,7 @@ namespace BlockBase
             // the whole wait. The rebuild threads' GPU reads and uploads are run from here meanwhile.
             do
             {
-                RunQueuedGpuCalls();
+                MelradexGame.RunQueuedGpuCalls();
             }
             while (ChunkRebuild.RebuildThread.AnyThreadWorking);
             ChunkRebuild.RebuildThread.ResettingWorld = false;
