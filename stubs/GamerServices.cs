@@ -14,7 +14,7 @@ using System.Threading;
 
 namespace Microsoft.Xna.Framework.GamerServices
 {
-    public enum GamerPrivilegeSetting { Blocked, FriendsOnly, Everyone }
+    public enum GamerPrivilegeSetting { Blocked }
 
     public class GamerCollection<T> : ReadOnlyCollection<T> where T : Gamer
     {
@@ -206,8 +206,7 @@ namespace Microsoft.Xna.Framework.GamerServices
             pending.Enqueue(() =>
             {
                 request.IsCompleted = true;
-                if (callback != null)
-                    callback(request);
+                callback(request);
             });
             return request;
         }
@@ -231,7 +230,7 @@ namespace Microsoft.Xna.Framework.GamerServices
 
     public struct AvatarExpression { }
 
-    public enum AvatarRendererState { Loading, Ready, Unavailable }
+    public enum AvatarRendererState { Ready, Unavailable }
 
     public sealed class AvatarDescription
     {

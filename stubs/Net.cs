@@ -100,14 +100,6 @@ namespace Microsoft.Xna.Framework.Net
 
         internal bool SameAs(NetworkSessionProperties other) { return values.SequenceEqual(other.values); }
         internal void CopyFrom(NetworkSessionProperties other) { other.values.CopyTo(values, 0); }
-
-        /// <summary>
-        /// True when every slot that the search sets has the same value here.
-        /// </summary>
-        internal bool Matches(NetworkSessionProperties search)
-        {
-            return search == null || Enumerable.Range(0, values.Length).All(i => !search.values[i].HasValue || search.values[i] == values[i]);
-        }
     }
 
     public sealed class AvailableNetworkSession
@@ -290,8 +282,7 @@ namespace Microsoft.Xna.Framework.Net
         }
 
         /// <summary>
-        /// The sessions hosted on this machine whose properties match the non-null slots of
-        /// searchProperties (null: all).
+        /// The sessions hosted on this machine (the game searches with no properties).
         /// </summary>
         public static AvailableNetworkSessionCollection Find(NetworkSessionType sessionType, int maxLocalGamers, NetworkSessionProperties searchProperties)
         {
@@ -312,8 +303,7 @@ namespace Microsoft.Xna.Framework.Net
                             OpenPublicGamerSlots = info.ReadInt32(),
                         };
                         available.SessionProperties.Read(info);
-                        if (available.SessionProperties.Matches(searchProperties))
-                            found.Add(available);
+                        found.Add(available);
                     }
                 }
                 catch (Exception e) when (e is SocketException || e is IOException)

@@ -43,10 +43,8 @@ namespace BlockData
 			var lightOfNormals = new Vector3[6];
 			for (int n = 0; n < 6; n++)
 				lightOfNormals[n] = emissiveColor + diffuseColor * (Light(l0, n) + Light(l1, n) + Light(l2, n));
-			if (effect.Parameters["BlockColors"] != null)
-				effect.Parameters["BlockColors"].SetValue(blockColors);
-			if (effect.Parameters["LightOfNormals"] != null)
-				effect.Parameters["LightOfNormals"].SetValue(lightOfNormals);
+			effect.Parameters["BlockColors"].SetValue(blockColors);
+			effect.Parameters["LightOfNormals"].SetValue(lightOfNormals);
 		}
 
 		static Vector3 Light(DirectionalLight light, int normal)
@@ -231,16 +229,12 @@ namespace BlockData
 		{
 			public Point3D Position;
 			public Type ColorCode;
-			public byte Shading;
-			public int Random;
 			public bool IsVisible;
 
 			public BlockAndColor(Point3D position, Type colorCode, byte shading, int random, bool isVisible)
 			{
 				Position = position;
 				ColorCode = colorCode;
-				Shading = shading;
-				Random = random;
 				IsVisible = isVisible;
 			}
 		}

@@ -42,7 +42,6 @@ public class Audio
     {
         readonly SoundEffectInstance sound;
         readonly float poolVolume;
-        float volume;
 
         public EngineState(SoundEffect effect, float poolVolume)
         {
@@ -55,8 +54,7 @@ public class Audio
 
         public float Volume
         {
-            get { return volume; }
-            set { volume = value; sound.Volume = MathHelper.Clamp(value * poolVolume, 0, 1); }
+            set { sound.Volume = MathHelper.Clamp(value * poolVolume, 0, 1); }
         }
     }
 

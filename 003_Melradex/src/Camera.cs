@@ -5,12 +5,11 @@ namespace Melradex.Camera3D
     /// <summary>Lens of the main camera; angles in radians.</summary>
     public class Setup
     {
-        public readonly float FieldOfView, FieldOfViewMaxZoom, AspectRatio, NearPlane, FarPlane;
+        public readonly float FieldOfView, AspectRatio, NearPlane, FarPlane;
 
         public Setup(float fieldOfView, float fieldOfViewMaxZoom, float aspectRatio, float nearPlane, float farPlane)
         {
             FieldOfView = fieldOfView;
-            FieldOfViewMaxZoom = fieldOfViewMaxZoom;
             AspectRatio = aspectRatio;
             NearPlane = nearPlane;
             FarPlane = farPlane;

@@ -8,7 +8,7 @@ namespace Melradex
 {
     public static class Drawing3D_V2
     {
-        /// <summary>A colour target with a depth buffer whose contents survive being set again.</summary>
+        /// <summary>A colour target with a depth buffer, cleared each time it is set, as XNA's default usage does; what is drawn once stays until then.</summary>
         public static RenderTarget2D NewRenderTarget(int width, int height)
         {
             return NewRenderTarget(width, height, 0);
@@ -49,21 +49,17 @@ namespace Melradex
     }
 
     /// <summary>
-    /// An object updated by the engine every frame, whose Transition follows Shown at the given
-    /// speed per frame. Instances register themselves when created.
+    /// An object updated by the engine every frame. Instances register themselves when created.
     /// </summary>
     public class ObjDrawUpdateWithTransition
     {
         static readonly List<ObjDrawUpdateWithTransition> instances = new List<ObjDrawUpdateWithTransition>();
 
         public bool Shown { get; set; }
-        public float Transition { get; private set; }
-        readonly float transitionSpeed;
 
-        /// <summary>The three flags are accepted and ignored: no caller shows what they select.</summary>
+        /// <summary>The arguments are accepted and ignored: nothing reads a transition.</summary>
         public ObjDrawUpdateWithTransition(float transitionSpeed, bool flagA, bool flagB, bool flagC)
         {
-            this.transitionSpeed = transitionSpeed;
             lock (instances)
                 instances.Add(this);
         }
@@ -74,10 +70,7 @@ namespace Melradex
         {
             lock (instances)
                 foreach (ObjDrawUpdateWithTransition o in instances)
-                {
                     o.Update(gameTime);
-                    o.Transition = MathHelper.Clamp(o.Transition + (o.Shown ? o.transitionSpeed : -o.transitionSpeed), 0, 1);
-                }
         }
     }
 

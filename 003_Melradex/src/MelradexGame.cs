@@ -237,8 +237,8 @@ namespace Melradex
         public void DrawStringOutlined(StringBuilder text, SpriteFont font, Vector2 position, Color color, float scale, int outline)
         {
             Color black = Color.Black * (color.A / 255f);
-            for (int x = -outline; x <= outline; x += Math.Max(1, outline))
-                for (int y = -outline; y <= outline; y += Math.Max(1, outline))
+            for (int x = -outline; x <= outline; x++)
+                for (int y = -outline; y <= outline; y++)
                     if (x != 0 || y != 0)
                         SpriteBatch.DrawString(font, text, position + new Vector2(x, y), black, 0, Vector2.Zero, scale, SpriteEffects.None, 0);
             SpriteBatch.DrawString(font, text, position, color, 0, Vector2.Zero, scale, SpriteEffects.None, 0);

@@ -26,9 +26,7 @@ namespace Melradex.Threading
         /// <param name="hardwareThread">Only an affinity hint, which .NET cannot apply.</param>
         public ManagedThread(int hardwareThread)
         {
-            Thread thread = new Thread(Run) { IsBackground = true, Name = "ManagedThread " + hardwareThread };
-            thread.SetProcessorAffinity(hardwareThread);
-            thread.Start();
+            new Thread(Run) { IsBackground = true, Name = "ManagedThread " + hardwareThread }.Start();
         }
 
         public void AddTask(ThreadTask task)
@@ -46,7 +44,7 @@ namespace Melradex.Threading
     public static class ThreadExtensions
     {
         /// <summary>Xbox 360 thread pinning; .NET has no portable equivalent, so it does nothing.</summary>
-        public static void SetProcessorAffinity(this Thread thread, params int[] hardwareThreads)
+        public static void SetProcessorAffinity(this Thread thread, int[] hardwareThreads)
         {
         }
     }

@@ -18,9 +18,9 @@ namespace BlockShader
 
         public Vector3 EmissiveColor { get { return Parameters["EmissiveColor"].GetValueVector3(); } set { Parameters["EmissiveColor"].SetValue(value); } }
         public Vector3 DiffuseColor { get { return Parameters["DiffuseColor"].GetValueVector3(); } set { Parameters["DiffuseColor"].SetValue(value); } }
-        public Vector3 AmbientLightColor { get { return Parameters["AmbientLightColor"].GetValueVector3(); } set { Parameters["AmbientLightColor"].SetValue(value); } }
-        public Matrix View { get { return Parameters["View"].GetValueMatrix(); } set { Parameters["View"].SetValue(value); } }
-        public Matrix Projection { get { return Parameters["Projection"].GetValueMatrix(); } set { Parameters["Projection"].SetValue(value); } }
+        public Vector3 AmbientLightColor { set { Parameters["AmbientLightColor"].SetValue(value); } }
+        public Matrix View { set { Parameters["View"].SetValue(value); } }
+        public Matrix Projection { set { Parameters["Projection"].SetValue(value); } }
 
         static byte[] bytes;
 

@@ -44,13 +44,13 @@ namespace BlockShader
         readonly List<(string Name, int Vs, int Ps)> techniques = new List<(string, int, int)>();
 
         /// <summary>
-        /// A float scalar (columns 1) or vector (2..4), an array of them when elements > 0. The initial values
-        /// repeat over the whole parameter.
+        /// A float scalar (columns 1) or vector (2..4), an array of them when elements > 0. The initial value
+        /// fills the whole parameter.
         /// </summary>
-        public void Float(string name, int columns, int elements = 0, params float[] init)
+        public void Float(string name, int columns, int elements, float init)
         {
             parameters.Add(new Parameter { Name = name, Class = columns == 1 ? EffectParameterClass.Scalar : EffectParameterClass.Vector,
-                Type = EffectParameterType.Single, Rows = 1, Columns = columns, Elements = elements, Init = init.Length > 0 ? init : new float[] { 0 } });
+                Type = EffectParameterType.Single, Rows = 1, Columns = columns, Elements = elements, Init = new[] { init } });
         }
 
         /// <summary>A float4x4, identity at start.</summary>
