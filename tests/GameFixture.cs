@@ -42,7 +42,7 @@ public class GameFixture : IDisposable
 	/// <summary>The level shown once the start is over.</summary>
 	public int StartLevel;
 	readonly BlockingCollection<Action> calls = new BlockingCollection<Action>();
-	Action pollWindow, runQueuedGpuCalls, disposeContexts;
+	Action pollWindow, disposeContexts;
 
 	public GameFixture()
 	{
@@ -55,7 +55,6 @@ public class GameFixture : IDisposable
 			Game.IsFixedTimeStep = false;
 			object platform = typeof(Game).GetField("Platform", Any).GetValue(Game);
 			pollWindow = (Action)Delegate.CreateDelegate(typeof(Action), platform, "SdlRunLoop");
-			runQueuedGpuCalls = (Action)Delegate.CreateDelegate(typeof(Action), MonoGame.GetType("Microsoft.Xna.Framework.Threading").GetMethod("Run", Any));
 			disposeContexts = (Action)Delegate.CreateDelegate(typeof(Action), typeof(GraphicsDevice).GetMethod("DisposeContexts", Any));
 			((Delegate)MonoGame.GetType("Sdl+Window").GetField("Show").GetValue(null)).DynamicInvoke(Game.Window.Handle);
 			// Initialize, BeginRun (the content loader) and a first frame; later frames call only
@@ -90,7 +89,7 @@ public class GameFixture : IDisposable
 	{
 		pollWindow();
 		Game.Tick();
-		runQueuedGpuCalls();
+		MelradexGame.RunQueuedGpuCalls();
 		disposeContexts();
 	}
 

@@ -102,12 +102,7 @@ public class NetworkTests : IDisposable
 	/// <summary>Moves the menu cursor down to the button (MenusBlock's field name), then presses A.</summary>
 	void Choose(string name)
 	{
-		int button = (int)typeof(MenusBlock).GetField(name, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-		for (int i = 0; i < 12 && !game.On(() => MenusBlock.CurrentMenu.IsSelectionID(button)); i++)
-		{
-			game.Frames(10);
-			game.Press(Keys.Down);
-		}
+		game.Select(name, Keys.Down);
 		PressA();
 	}
 
