@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Threading;
 using BlockBase;
 using BlockData;
 using Microsoft.Xna.Framework;
@@ -25,18 +26,57 @@ public class ContentTests
 	[InlineData(99)]
 	public void LevelLoads(int index)
 	{
-		VertexData.IsRuntime = false;
-		ReadLevel.LoadContent();
-		LevelData.ReadCallback = ReadLevel.ReadCB;
-		LevelData.StartReadLevelCB = () => { };
-		Chunk.LoadContentRuntime_Finalize(1);
-		Block.Shading.PreCompute();
+		ReadLikeTheGame();
 		LevelData l = new ContentManager(new GameServiceContainer(), ContentDir).Load<LevelData>("Levels/L" + index);
 
 		Chunk[] chunks = l.Chunks.Cast<Chunk>().ToArray();
 		Assert.All(chunks, c => Assert.True(c.Ready && c.VertexCount == c.FirstReadVertexCount));
 		Assert.Equal(l.InitialVertexCount, chunks.Sum(c => c.FirstReadVertexCount));
 		Assert.True(l.IsSolid(l.Size.X / 2, 1, l.Size.Z / 2));
+	}
+
+	/// <summary>
+	/// The game's level reading, meshing on the CPU only.
+	/// </summary>
+	static void ReadLikeTheGame()
+	{
+		VertexData.IsRuntime = false;
+		ReadLevel.LoadContent();
+		LevelData.ReadCallback = ReadLevel.ReadCB;
+		LevelData.StartReadLevelCB = () => { };
+		Chunk.LoadContentRuntime_Finalize(1);
+		Block.Shading.PreCompute();
+	}
+
+	/// <summary>
+	/// The game's reader thread (LevelData.ReadTask) asked for a level that is not built fails on
+	/// both tries, lives on, and loads the next level asked for.
+	/// </summary>
+	[Fact]
+	public void TheReaderLoadsTheNextLevelAfterOneThatFails()
+	{
+		ContentManager manager = LevelData.ContentManagerLevel;
+		var readEnd = Chunk.NewChunkThreadedCB_ReadAndLaunchParallelCopy;
+		using var read = new AutoResetEvent(false);
+		try
+		{
+			ReadLikeTheGame();
+			LevelData.ContentManagerLevel = new ContentManager(new GameServiceContainer(), ContentDir);
+			Chunk.NewChunkThreadedCB_ReadAndLaunchParallelCopy = (input, chunk, count) => read.Set();
+			new Thread(LevelData.ReadTask) { IsBackground = true }.Start();
+			LevelData.Current = null;
+			LevelData.Load_SetThreadedEvent(7);
+			Assert.True(read.WaitOne(60000));
+			Assert.Null(LevelData.Current);
+			LevelData.Load_SetThreadedEvent(0);
+			Assert.True(read.WaitOne(60000));
+			Assert.True(LevelData.ReadyForDisplay);
+		}
+		finally
+		{
+			LevelData.ContentManagerLevel = manager;
+			Chunk.NewChunkThreadedCB_ReadAndLaunchParallelCopy = readEnd;
+		}
 	}
 
 	/// <summary>

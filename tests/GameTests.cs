@@ -111,6 +111,25 @@ public class GameTests
 		Assert.True(pixels.Distinct().Count() > 100);
 	}
 
+	/// <summary>
+	/// The helicopter's parts are read through their bone: the positions take its translation,
+	/// the normals only its rotation.
+	/// </summary>
+	[Fact]
+	public void ModelNormalsTurnWithTheirBoneAndAreNotMovedByIt()
+	{
+		var vertex = new Tank.VertexPositionNormal { Position = Vector3.UnitX, Normal = Vector3.UnitX };
+		Matrix bone = Matrix.CreateRotationY(MathHelper.PiOver2) * Matrix.CreateTranslation(0, 5, 0);
+		int first = 0;
+		bool mirrorX = false;
+		Vector3 v0, v1, v2, n0, n1, n2;
+		ModelAmbientOcclusion.ComputeNormals = true;
+		ModelAmbientOcclusion.ExtractFaceInfoFromVB(new Microsoft.Xna.Framework.Graphics.ModelMeshPart(), ref bone, 1f, new ushort[3], new[] { vertex }, ref first, ref mirrorX, out v0, out v1, out v2, out n0, out n1, out n2);
+		ModelAmbientOcclusion.ComputeNormals = false;
+		Assert.True(Vector3.Distance(new Vector3(0, 5, -1), v0) < 1e-5f);
+		Assert.True(Vector3.Distance(-Vector3.UnitZ, n0) < 1e-5f);
+	}
+
 	/// <summary>PLAY, OFFLINE TRAINING, CHOOSE LEVEL: in the trial, level 2 shows the trial screen.</summary>
 	[Fact]
 	public void Level2IsRefusedInTheTrial()

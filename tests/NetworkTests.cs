@@ -177,6 +177,19 @@ public class NetworkTests : IDisposable
 				&& Vector3.Distance(sync.position, Player.LocalPlayer.Movement.StateSimulation.position) < 1;
 		}, 100), "Sync");
 
+		// The peer's shotgun and builder shots start at the time they were sent.
+		float sent = game.On(() => (float)Updates.Time.CurrentTime - 0.1f);
+		Vector3 corner = game.On(() => new Vector3(2.5f, LevelData.Current.Size.Y - 2.5f, 2.5f));
+		game.On(() =>
+		{
+			Send(ID.ProjectileShotgun, w => { w.Write(top); w.Write(Vector3.Up); w.Write(sent); });
+			Send(ID.ProjectileBuilder, w => { w.Write(top); w.Write(corner); w.Write(sent); });
+		});
+		Func<SpecialBlocks.Vertex.Type, float[]> starts = type => ((SpecialBlocks.Vertex[])typeof(SpecialBlocks).GetField("VertexDataArray", GameFixture.Any).GetValue(null))
+			.Take(SpecialBlocks.VertexCount).Where(v => v.UnpackType == (int)type).Select(v => v.StartTime).ToArray();
+		Assert.True(Until(() => starts(SpecialBlocks.Vertex.Type.ShotgunProjectile).Length > 0 && starts(SpecialBlocks.Vertex.Type.BuilderProjectile).Length > 0, 30), "the peer's shotgun and builder");
+		Assert.All(game.On(() => starts(SpecialBlocks.Vertex.Type.ShotgunProjectile).Concat(starts(SpecialBlocks.Vertex.Type.BuilderProjectile)).ToArray()), start => Assert.Equal(sent, start));
+
 		// The game's mortar shot reaches the peer; the peer's shot kills the game's player, whose
 		// ACKdeath names the peer; the scores cross both ways.
 		game.Hold(3, Keys.E);

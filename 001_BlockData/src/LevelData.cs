@@ -381,9 +381,17 @@ namespace BlockData
                 catch (Exception ex)
                 {
                     Console.Write(ex);
-                    // A single retry. A second failure escapes and ends the read loop.
-                    ContentManagerLevel.Load<LevelData>("Levels/L" + DeferredLevelIndexToLoad.ToString("0")); //BLOCKABLE MAYBE RETRY
-                    ContentManagerLevel.Unload();
+                    // A single retry. A second failure is written out too, and the loop waits for
+                    // the next level.
+                    try
+                    {
+                        ContentManagerLevel.Load<LevelData>("Levels/L" + DeferredLevelIndexToLoad.ToString("0")); //BLOCKABLE MAYBE RETRY
+                        ContentManagerLevel.Unload();
+                    }
+                    catch (Exception retryEx)
+                    {
+                        Console.Write(retryEx);
+                    }
                 }
                 if (Chunk.NewChunkThreadedCB_ReadAndLaunchParallelCopy != null)//last call for final builds when dirty vertex not copied
                     Chunk.NewChunkThreadedCB_ReadAndLaunchParallelCopy(null, null, -1);

@@ -191,7 +191,7 @@ namespace BlockData
 			p[3] = new EditorPalette("BRIGHT", new[]{
 				/*white_grey*/	ColorFromCode.White,
 				ColorFromCode.Black,
-				new ColorFromCode(295, 197, 115), // clair
+				new ColorFromCode(255, 197, 115), // clair
 				new ColorFromCode(255, 149, 0), // orange light 
 				new ColorFromCode(166, 97, 0), // orange dark
 

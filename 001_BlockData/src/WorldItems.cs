@@ -91,7 +91,7 @@ namespace BlockData
             {
                 try
                 {
-                    BinaryReader br = new BinaryReader(new StreamReader(PathOf((TypeT)typeTransformedIndex)).BaseStream);
+                    using BinaryReader br = new BinaryReader(new StreamReader(PathOf((TypeT)typeTransformedIndex)).BaseStream);
                     // The first int32 of a worldItem file is skipped. The second is the object
                     // height.
                     br.ReadInt32();
@@ -125,7 +125,7 @@ namespace BlockData
                 if (!File.Exists(path))
                     throw new Exception("**** ERROR **** items file " + path + " not found");
 
-                StreamReader sr = new StreamReader(path);
+                using StreamReader sr = new StreamReader(path);
                 
                 while (!sr.EndOfStream)
                 {

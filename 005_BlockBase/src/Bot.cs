@@ -187,7 +187,7 @@ namespace BlockBase
                     for (int p = 0; p <= 5; p++)
                     {
                         target = Player.Instances[Utils.Random.Next(Player.MaxPlayers)];
-                        if (target.Index != player.Index && (!Updates.IsIntro || !target.IsTheLocalPlayer) && target.Index != targetPlayer)
+                        if (target.Index != player.Index && target.NetPlayer.Enabled && (!Updates.IsIntro || !target.IsTheLocalPlayer) && target.Index != targetPlayer)
                             break;
                     }
                     dontSearchNewTargetUntilFrame = MelradexGame.CurrentFrame + 90;

@@ -204,6 +204,8 @@ namespace BlockBase
                 catch (Exception ex)
                 {
                     Utils.BreakDebugger(ex);
+                    RemovedBlocks.Clear();
+                    AddedBlocks.Clear();
                     NewDataReady = false;
                     ChunkToRebuild = null;
                 }

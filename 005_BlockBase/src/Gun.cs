@@ -508,7 +508,7 @@ namespace BlockBase
             return LevelData.Current.IsInside(pointTested) 
                 && !LevelData.Current.IsSolid(pointTested)
                 && (Gun.IsSolidForBuilder(pointTested + p1, out fullType) || Gun.IsSolidForBuilder(pointTested + p2, out fullType) || Gun.IsSolidForBuilder(pointTested + p1 + p2, out fullType)
-                || Gun.IsSolidForBuilder(pointTested + p3 + p1, out fullType) || Gun.IsSolidForBuilder(pointTested + p3 + p2, out fullType) || Gun.IsSolidForBuilder(pointTested + p3 + p1 + p2, out fullType));
+                || Gun.IsSolidForBuilder(pointTested + p3, out fullType) || Gun.IsSolidForBuilder(pointTested + p3 + p1, out fullType) || Gun.IsSolidForBuilder(pointTested + p3 + p2, out fullType) || Gun.IsSolidForBuilder(pointTested + p3 + p1 + p2, out fullType));
         }
 
         public static int NotYetCommited(Point3D pointTested)

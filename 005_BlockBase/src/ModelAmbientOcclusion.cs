@@ -46,17 +46,17 @@ namespace BlockBase
 			if (ComputeNormals)
 			{
 				normal0 = Vector3.Normalize(
-					Vector3.Transform(allVertices[allIndices[allIndicesBaseIndex]
+					Vector3.TransformNormal(allVertices[allIndices[allIndicesBaseIndex]
 						+ meshPart.VertexOffset].Normal,
                         parentTransform)
 					);
 				normal1 = Vector3.Normalize(
-					Vector3.Transform(allVertices[allIndices[allIndicesBaseIndex + 1]
+					Vector3.TransformNormal(allVertices[allIndices[allIndicesBaseIndex + 1]
 						+ meshPart.VertexOffset].Normal,
                          parentTransform)
 					);
 				normal2 = Vector3.Normalize(
-					Vector3.Transform(allVertices[allIndices[allIndicesBaseIndex+2]
+					Vector3.TransformNormal(allVertices[allIndices[allIndicesBaseIndex+2]
 						+ meshPart.VertexOffset].Normal,
                          parentTransform)
 					);

@@ -190,7 +190,8 @@ namespace BlockBase
         {
             try
             {
-                Picture = Texture2D.FromStream(MelradexGame.Draw2D.Device, NetGamer.EndGetProfile(result).GetGamerPicture());
+                using (System.IO.Stream picture = NetGamer.EndGetProfile(result).GetGamerPicture())
+                    Picture = Texture2D.FromStream(MelradexGame.Draw2D.Device, picture);
             }
             catch (Exception e)
             {

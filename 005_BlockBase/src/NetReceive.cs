@@ -248,8 +248,8 @@ namespace BlockBase
         }
 
         /// <summary>
-        /// Returns simulated plus real round-trip time in seconds, or zero when the player has no
-        /// gamer.
+        /// Returns simulated latency plus half the real round-trip time in seconds, or zero when
+        /// the player has no gamer.
         /// </summary>
         private static float LatencyBase(NetPlayer sender)
         {
@@ -257,7 +257,7 @@ namespace BlockBase
             if (gamer == null)
                 return 0;
 
-            return (float)(Melradex.Networking.Utils.SimulatedLatencySeconds + gamer.RoundtripTime.TotalSeconds);
+            return (float)(Melradex.Networking.Utils.SimulatedLatencySeconds + gamer.RoundtripTime.TotalSeconds / 2);
         }
 
         /// <summary>

@@ -78,7 +78,8 @@ namespace BlockBase
 					
 					// The developer gamertag gets the shared face instead of a picture read from
 					// the profile stream.
-					LocalPlayerGamerPicture = LocalPlayer.IsDeveloper ? (Texture2D) Flag.MelradexFace : Texture2D.FromStream(MelradexGame.Draw2D.Device, sg.GetProfile().GetGamerPicture()); 
+					using (System.IO.Stream picture = LocalPlayer.IsDeveloper ? null : sg.GetProfile().GetGamerPicture())
+						LocalPlayerGamerPicture = LocalPlayer.IsDeveloper ? (Texture2D) Flag.MelradexFace : Texture2D.FromStream(MelradexGame.Draw2D.Device, picture); 
 					
 					// Load gamertag
 					LocalPlayerGamerTag = Utils.SafeNetName(sg.Gamertag);
@@ -181,6 +182,9 @@ namespace BlockBase
             while (pos.Y > 31 && !LevelData.Current.IsSolid(Point3D.ConvertFromFloat(pos + Vector3.Down * 30)))
                 pos.Y -= 5;
 
+            // A point without ground all around it is drawn again.
+            if (!CheckInitPos(pos))
+                return InitPos(pIndex, recursiveCount + 1);
             return pos;
         }
         /// <summary>
@@ -225,7 +229,7 @@ namespace BlockBase
 
             // An exactly vertical aim makes the cross product with Up zero, so it is tilted
             // slightly before building the basis.
-            if (aimDir == Vector3.Up)
+            if (aimDir == Vector3.Up || aimDir == Vector3.Down)
             {
                 aimDir.X += 0.05f;
                 aimDir.Normalize();

@@ -137,7 +137,8 @@ namespace BlockBase
                     initialPosition,
                     Vector3.Normalize(veloDir) * veloTotal,
                     PackInfoBuilderProjectile(Type.BuilderProjectile, colorCode),
-                    0f);
+                    0f,
+                    startTime);
             }
 
             /// <summary>
@@ -199,13 +200,14 @@ namespace BlockBase
                 return new Vertex(initialPos, 
                     initialVeloDir * Vertex.Speeds[(int)Vertex.Type.ShotgunProjectile],
                     PackInfoCollidableProjectile(Vertex.Type.ShotgunProjectile, shooterLocalIndex),
-                    0f);
+                    0f,
+                    startTime);
             }
             public static Vertex NewRailgunProjectile(Vector3 initialPos, Vector3 finalCollidingPos, float startTime, int shooterLocalIndex)
             {
                 // InitialVelo is given the end point here, not a velocity; position computation
                 // throws for this type.
-                return new Vertex(initialPos, finalCollidingPos, PackInfoCollidableProjectile(Vertex.Type.RailgunProjectile, shooterLocalIndex), 0f);
+                return new Vertex(initialPos, finalCollidingPos, PackInfoCollidableProjectile(Vertex.Type.RailgunProjectile, shooterLocalIndex), 0f, startTime);
             }
 
             /// <summary>
@@ -502,13 +504,14 @@ namespace BlockBase
             int n = 0;
             for (int i = 0; i < vertexCount; i++)
             {
-                // The initial value is overwritten by the out parameter of the next call, so the
-                // projectile update alone decides early death; lifetime expiry is checked after
-                // it.
-                bool dead = LoadScreen.Transition > 0f || NetGame.IsNetworkGame && NetGame.State == NetGame.StateT.Loading;
+                // Every effect dies while a level is loading; otherwise the projectile update
+                // decides early death, and lifetime expiry is checked after it.
+                bool loading = LoadScreen.Transition > 0f || NetGame.IsNetworkGame && NetGame.State == NetGame.StateT.Loading;
+                bool dead;
 
                 Vertex.Type type = (Vertex.Type)VertexDataArray[i].UnpackType;
                 Projectile.UpdateThisProjectile_Parallel(type, ref VertexDataArray[i], out dead);
+                dead |= loading;
 
                 // An effect is culled once unpaused time since spawn passes its type's lifetime.
                 // Example: a trail spawned at 10.0 with lifetime 0.35 is dropped on the first
@@ -547,7 +550,7 @@ namespace BlockBase
                         // Only the first vertexCount entries are sent. DrawnVertexCount changes
                         // only after a successful upload, so the draw never asks for more
                         // instances than the buffer holds.
-                        VertexBuffer.SetData(VertexDataArray, 0, vertexCount, SetDataOptions.NoOverwrite);
+                        VertexBuffer.SetData(VertexDataArray, 0, vertexCount, SetDataOptions.Discard);
                         DrawnVertexCount = vertexCount;
                         dirtyVB = false;
                     }
