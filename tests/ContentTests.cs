@@ -89,7 +89,7 @@ public class ContentTests
 		string root = AppContext.BaseDirectory;
 		while (!File.Exists(Path.Combine(root, "BlockBase.sln")))
 			root = Path.GetDirectoryName(root);
-		string src = string.Concat(new[] { "BlockData", "Melradex", "005_BlockBase" }
+		string src = string.Concat(new[] { "BlockData", "Melradex", "BlockBase" }
 			.SelectMany(d => Directory.GetFiles(Path.Combine(root, d, "src"), "*.cs", SearchOption.AllDirectories)).Select(File.ReadAllText));
 		string[] built = Directory.GetFiles(ContentDir, "*.xnb", SearchOption.AllDirectories)
 			.Select(f => Path.GetRelativePath(ContentDir, f).Replace('\\', '/')).ToArray();
