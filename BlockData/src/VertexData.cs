@@ -6,7 +6,7 @@ using Microsoft.Xna.Framework;
 
 namespace BlockData
 {
-	// Step 0. The core of the 3 files: Non indexed baked vertex
+	// The core of the 3 files: Non indexed baked vertex
 	public class VertexDataNonIndexed : VertexData
 	{
 		public BakedVertex VertexData;
@@ -141,7 +141,7 @@ namespace BlockData
 		#endregion
 	}
 
-	// Step 1. step to add indices. Indices will need to stay grouped.
+	// Adds indices. Indices will need to stay grouped.
 	public class VertexDataIndexed : VertexDataNonIndexed
 	{
 		private bool is16bit;
