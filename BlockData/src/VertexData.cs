@@ -187,16 +187,12 @@ namespace BlockData
 			// Here, we have generated the 4 positions for the 4 different vertices of each face.
 			Point3D[] tab = BlockData.VertexData.FacePoints[faceInfo.tmpFacePointsIndex];
 
-			ref var word0 = ref VertexData.VertexData[CurrentVertexCount];
 			// When the order is inverted the four corners are written in reverse, which flips the
 			// winding of the face.
-			word0.Set(ref tab[faceInfo.tmpInvertOrder ? 3 : 0], faceInfo, 0);
-			ref var word1 = ref VertexData.VertexData[CurrentVertexCount + 1];
-			word1.Set(ref tab[faceInfo.tmpInvertOrder ? 2 : 1], faceInfo, 1);
-			ref var word2 = ref VertexData.VertexData[CurrentVertexCount + 2];
-			word2.Set(ref tab[faceInfo.tmpInvertOrder ? 1 : 2], faceInfo, 2);
-			ref var word3 = ref VertexData.VertexData[CurrentVertexCount + 3];
-			word3.Set(ref tab[faceInfo.tmpInvertOrder ? 0 : 3], faceInfo, 3);
+			VertexData.VertexData[CurrentVertexCount].Set(ref tab[faceInfo.tmpInvertOrder ? 3 : 0], faceInfo, 0);
+			VertexData.VertexData[CurrentVertexCount + 1].Set(ref tab[faceInfo.tmpInvertOrder ? 2 : 1], faceInfo, 1);
+			VertexData.VertexData[CurrentVertexCount + 2].Set(ref tab[faceInfo.tmpInvertOrder ? 1 : 2], faceInfo, 2);
+			VertexData.VertexData[CurrentVertexCount + 3].Set(ref tab[faceInfo.tmpInvertOrder ? 0 : 3], faceInfo, 3);
 		}
 	}
 }
