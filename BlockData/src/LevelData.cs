@@ -251,8 +251,7 @@ namespace BlockData
         {
             if (!IsInside(x, y, z)) return Block.Type.Empty; 
 
-            Block.Type result = data[x, z].Get(y);
-            return result;
+            return data[x, z].Get(y);
         }
 
         public void Set(Point3D block, Block.Type newType)
@@ -326,7 +325,7 @@ namespace BlockData
 
         public static Point3D BlockIndexFromFloatPosition(Vector3 position)
         {
-            return Point3D.ConvertFromFloat(position); ;
+            return Point3D.ConvertFromFloat(position);
         }
 
         public delegate void callback();
@@ -411,11 +410,11 @@ namespace BlockData
                     int uEnd0 = chnks.GetUpperBound(0); int uEnd1 = chnks.GetUpperBound(1); int uEnd2 = chnks.GetUpperBound(2);
                     // Only chunks that are Ready are counted. Chunks still building add nothing to
                     // the totals.
-                    for (int zz = chnks.GetLowerBound(0); zz <= uEnd0; zz++)
+                    for (int xx = chnks.GetLowerBound(0); xx <= uEnd0; xx++)
                         for (int yy = chnks.GetLowerBound(1); yy <= uEnd1; yy++)
-                            for (int xx = chnks.GetLowerBound(2); xx <= uEnd2; xx++)
+                            for (int zz = chnks.GetLowerBound(2); zz <= uEnd2; zz++)
                             {
-                                c = chnks[zz, yy, xx];
+                                c = chnks[xx, yy, zz];
                                 if (c != null && c.Ready)
                                     sum += c.VertexCount;
                             }
@@ -433,11 +432,11 @@ namespace BlockData
                 {
                     Chunk c; Chunk[,,] chnks = Chunks;
                     int uEnd0 = chnks.GetUpperBound(0); int uEnd1 = chnks.GetUpperBound(1); int uEnd2 = chnks.GetUpperBound(2);
-                    for (int zz = chnks.GetLowerBound(0); zz <= uEnd0; zz++)
+                    for (int xx = chnks.GetLowerBound(0); xx <= uEnd0; xx++)
                         for (int yy = chnks.GetLowerBound(1); yy <= uEnd1; yy++)
-                            for (int xx = chnks.GetLowerBound(2); xx <= uEnd2; xx++)
+                            for (int zz = chnks.GetLowerBound(2); zz <= uEnd2; zz++)
                             {
-                                c = chnks[zz, yy, xx];
+                                c = chnks[xx, yy, zz];
                                 if (c != null && c.Ready)
                                     sum += c.SizeVertexBuffer;
                             }
@@ -456,11 +455,11 @@ namespace BlockData
                     Chunk c;
                     Chunk[,,] chnks = Chunks;
                     int uEnd0 = chnks.GetUpperBound(0); int uEnd1 = chnks.GetUpperBound(1); int uEnd2 = chnks.GetUpperBound(2);
-                    for (int zz = chnks.GetLowerBound(0); zz <= uEnd0; zz++)
+                    for (int xx = chnks.GetLowerBound(0); xx <= uEnd0; xx++)
                         for (int yy = chnks.GetLowerBound(1); yy <= uEnd1; yy++)
-                            for (int xx = chnks.GetLowerBound(2); xx <= uEnd2; xx++)
+                            for (int zz = chnks.GetLowerBound(2); zz <= uEnd2; zz++)
                             {
-                                c = chnks[zz, yy, xx];
+                                c = chnks[xx, yy, zz];
 
                                 if (c != null && c.Ready)
                                     sum += c.SizeVertexBufferReserved;
