@@ -70,14 +70,14 @@ namespace BlockData
 
             Empty = primitiveCount == 0;
 
-            int x = this.vertexCount;
+            int reserveCount = this.vertexCount;
             // Regrowing adds 100 faces of headroom. The first allocation is exact.
             if (VB != null && NeedsResizing)
-                x += vData.VertexPerFace*100;//extra to avoid frequent reallocations while level is changing size
+                reserveCount += vData.VertexPerFace*100;//extra to avoid frequent reallocations while level is changing size
 
             // Capped so that every vertex stays addressable by a 16-bit index.
             if (vData.IndexElementSize == IndexElementSize.SixteenBits)
-                x = Math.Min(x, VertexDataIndexed.MaxIndex16bitValue);
+                reserveCount = Math.Min(reserveCount, VertexDataIndexed.MaxIndex16bitValue);
 
             if (VB != null && NeedsResizing)
             {
@@ -93,14 +93,14 @@ namespace BlockData
                     try
                     {
                         VB = new VertexBuffer(LevelData.Device, vData.VertexDeclaration,
-                            x, BufferUsage.None);
+                            reserveCount, BufferUsage.None);
                         ok = true;
                     }
                     catch (Exception) { }
                     finally { retry++; }
 
                 if (VB == null)
-                    throw new Exception("VB alloc failed after 10 tries, vertex reserve count " + x + " " + PrintBigNumber.Format(x));
+                    throw new Exception("VB alloc failed after 10 tries, vertex reserve count " + reserveCount + " " + PrintBigNumber.Format(reserveCount));
 
                 if (IB == null)
                     AllocateIndexBuffer(vData);
