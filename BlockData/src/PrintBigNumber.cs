@@ -19,11 +19,11 @@ namespace BlockData
             if (b < K)
                 return b + (areBytes ? " B" : "");
             else if (b < M)
-                return Format((float)b / (float)K) + (areBytes ? " KB" : " K");
+                return Format((float)b / K) + (areBytes ? " KB" : " K");
             else if (b < G)
-                return Format((float)b / (float)M) + (areBytes ? " MB" : " M");
+                return Format((float)b / M) + (areBytes ? " MB" : " M");
             else
-                return Format((float)b / (float)G) + (areBytes ? " GB" : " G");
+                return Format((float)b / G) + (areBytes ? " GB" : " G");
         }
         static string Format(float f)
         {

@@ -292,8 +292,7 @@ namespace BlockData
 			/// </summary>
 			private static float DefaultRandomness(Vector3 value)
 			{
-				float f = 0.06f;
-				return f;
+				return 0.06f;
 			}
 			public ColorFromCode(Color color) : this(color, DefaultRandomness(color.ToVector3())) { }
 			public ColorFromCode(Color color, float random) : this(color.R, color.G, color.B, random) { }

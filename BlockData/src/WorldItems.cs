@@ -190,8 +190,7 @@ namespace BlockData
                 if (type.ToString() == typeAsString)
                     return type;
 
-            string message = "**** ERROR **** could not parse type of " + typeAsString;
-            throw new Exception(message);
+            throw new Exception("**** ERROR **** could not parse type of " + typeAsString);
         }//method
 
         static Vector3 ParsePosition(string[] vertex)
