@@ -14,7 +14,7 @@ namespace Melradex.Audio
 
         public static bool Muted { get; set; }
 
-        /// <param name="flag">Accepted and ignored: no caller shows what it selects.</param>
+        /// <param name="flag">Accepted and ignored.</param>
         public static void LoadContent(string folder, string bank, string cue, bool flag)
         {
             music = MelradexGame.ContentManager.Load<SoundEffect>(folder + "/" + bank).CreateInstance();

@@ -57,8 +57,7 @@ namespace Melradex
         static readonly ICollection queuedGpuCalls = (ICollection)threading.GetField("_queuedActions", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
 
         /// <summary>
-        /// The four flags after fullscreen are accepted and ignored: no caller shows what they
-        /// select.
+        /// The four flags after fullscreen are accepted and ignored.
         /// </summary>
         protected MelradexGame(ID id, int width, string gameName, ThreadTaskDelegate loadPermanentThings, float aspect,
             bool preferMultiSampling, bool synchronizeWithVerticalRetrace, bool fullscreen, bool flagA, bool flagB, bool flagC, bool flagD, Setup setup)
