@@ -84,7 +84,7 @@ namespace BlockBase
                 if (Updates.CurrentLevelIndex != deferredIndex)
                 {
                     // Level index 99 disposes the network session before it is loaded.
-                    if (deferredIndex == 99)
+                    if (deferredIndex == Updates.IntroLevelIndex)
                     {
                         Melradex.Networking.Utils.DisposeSession();
                     }

@@ -1016,7 +1016,7 @@ namespace BlockBase
                 }
                 else if(this.ID == MenusBlock.IDmultiError && !Updates.IsIntro)
                 {
-                    LoadScreen.InitiateLoad(99);
+                    LoadScreen.InitiateLoad(Updates.IntroLevelIndex);
                 }
                 else if (this.ID == MenusBlock.IDmultiError)
                 {
@@ -2695,7 +2695,7 @@ namespace BlockBase
             else if (buttonID == BUTTONconfirmQuitToMainMenu || buttonID == BUTTONbotGameOverMainMenu)
             {
                 NetGame.RequestEndSession(true);
-                LoadScreen.InitiateLoad(99);
+                LoadScreen.InitiateLoad(Updates.IntroLevelIndex);
             }
             else if(buttonID == BUTTONpauseDebug)
             {
