@@ -521,13 +521,13 @@ namespace BlockBase
                     PanelGameSettingsDrawnPlayersUpToDate = true;
                     PanelGameSettingsDrawnValueLevel = NetGame.Level;
                     PanelGameSettingsDrawnValueDuration = NetGame.DurationIndex;
-                    Vector3 sizeXforFirstColumn = Melradex.MelradexGame.ViewportSize.X * new Vector3(0.25f, 0.50f, 0.625f);
+                    Vector3 columnsX = Melradex.MelradexGame.ViewportSize.X * new Vector3(0.25f, 0.50f, 0.625f);
                     
                     float sizeY = Melradex.MelradexGame.ViewportSize.Y;
                     MenusBlock.DrawStringOutlined(
                         Melradex.Networking.Utils.IsHost ? "YOU ARE THE HOST" : "     WAIT FOR HOST TO\nCHOOSE GAME SETTINGS",
                         Melradex.MelradexGame.Draw2D.Font,
-                        new Vector2(sizeXforFirstColumn.Y, 36),
+                        new Vector2(columnsX.Y, 36),
                         Color.Red,
                         1f,
                         2);
@@ -535,14 +535,14 @@ namespace BlockBase
                     MenusBlock.DrawStringOutlined(
                         "LEVEL    ", 
                         Melradex.MelradexGame.Draw2D.Font,
-                        new Vector2(sizeXforFirstColumn.X, 144),
+                        new Vector2(columnsX.X, 144),
                         Color.White,
                         1f,
                         2);
 
                     MenusBlock.SB.Draw(
                         MenusBlock.LevelThumbsSource,
-                        new Vector2(sizeXforFirstColumn.Z, 144),
+                        new Vector2(columnsX.Z, 144),
                         ScreenChoice.ChooseLevel.ThumbSourceRects[PanelGameSettingsDrawnValueLevel],
                         Color.White,
                         0,
@@ -556,7 +556,7 @@ namespace BlockBase
                     MenusBlock.DrawStringOutlined(
                         "DURATION", 
                         Melradex.MelradexGame.Draw2D.Font,
-                        new Vector2(sizeXforFirstColumn.X, 252),
+                        new Vector2(columnsX.X, 252),
                         Color.White,
                         1f,
                         2);
@@ -564,7 +564,7 @@ namespace BlockBase
                     MenusBlock.DrawStringOutlined(
                         MenusBlock.RenderCallbacks.GameSettings.durationMinutes[PanelGameSettingsDrawnValueDuration] + " MINUTES",
                         Melradex.MelradexGame.Draw2D.Font,
-                        new Vector2(sizeXforFirstColumn.Z, 252),
+                        new Vector2(columnsX.Z, 252),
                         Color.White,
                         1f,
                         2);
@@ -1198,7 +1198,7 @@ namespace BlockBase
                 // Scales the top texture to the panel width while keeping its aspect ratio, the
                 // same way ComputeTotalHeight sized the target.
                 int topTextureHeight = RenderTarget.Width * topTexture.Height / topTexture.Width;
-                int font = (int)Melradex.MelradexGame.Draw2D.Font.MeasureString(bottomText).Y;
+                int bottomTextHeight = (int)Melradex.MelradexGame.Draw2D.Font.MeasureString(bottomText).Y;
 
                 SB.Draw(
                     topTexture,
@@ -1220,7 +1220,7 @@ namespace BlockBase
                     MenusBlock.DrawStringOutlined("FIRE", Melradex.MelradexGame.Draw2D.FontTitle, new Vector2(370, 475), Color.Red, 1f, 0);
                 }
 
-                MenusBlock.DrawStringOutlined(bottomText, Melradex.MelradexGame.Draw2D.Font, new Vector2(RenderTarget.Width / 2, topTextureHeight + (font / 2)), Color.White, 1f, 2);
+                MenusBlock.DrawStringOutlined(bottomText, Melradex.MelradexGame.Draw2D.Font, new Vector2(RenderTarget.Width / 2, topTextureHeight + (bottomTextHeight / 2)), Color.White, 1f, 2);
 
                 // The top texture is disposed after its first render. Only the splash and controls
                 // panels can be rendered again.
@@ -1403,8 +1403,8 @@ namespace BlockBase
 
                 // Labels too wide for 3/5 of a cell are drawn with the regular font instead of the
                 // title font, so they still fit.
-                bool isSelectable = Selectable || nameSize.X > (MenusBlock.Background.Width * 3/5);
-                SpriteFont f = isSelectable ? Melradex.MelradexGame.Draw2D.Font : Melradex.MelradexGame.Draw2D.FontTitle;
+                bool useRegularFont = Selectable || nameSize.X > (MenusBlock.Background.Width * 3/5);
+                SpriteFont f = useRegularFont ? Melradex.MelradexGame.Draw2D.Font : Melradex.MelradexGame.Draw2D.FontTitle;
                 
                 Vector2 startPos = new Vector2(X * MenusBlock.Background.Width, Y * MenusBlock.Background.Height);
                 Vector2 center = startPos + new Vector2(MenusBlock.Background.Width / 2, MenusBlock.Background.Height / 2);
@@ -1420,7 +1420,7 @@ namespace BlockBase
                 }
                 else
                 {
-                    DrawStringOutlined(name, f, center - (isSelectable ? 0 : 2) * Vector2.UnitY, Selectable ? Color.White : Color.Red, 1.0f, 2);
+                    DrawStringOutlined(name, f, center - (useRegularFont ? 0 : 2) * Vector2.UnitY, Selectable ? Color.White : Color.Red, 1.0f, 2);
                 }
                 RenderMoreCustom(startPos);
 
@@ -2336,13 +2336,13 @@ namespace BlockBase
                         MelradexGame.Draw2D.Device.Clear(Color.Transparent);
                         SB.Begin(SpriteSortMode.Deferred, BlendState.AlphaBlend);
 
-                        int X = BlockBase.Draws.HUDoverlayCardinals.Width / 8;
-                        int sizeX = X / 2;
+                        int stepX = BlockBase.Draws.HUDoverlayCardinals.Width / 8;
+                        int posX = stepX / 2;
                         foreach (string dir in new string[]{"N", "NE", "E", "SE", "S", "SW", "W", "NW"})
                         {
-                            DrawStringOutlined(dir, MelradexGame.Draw2D.Font, new Vector2(sizeX, BlockBase.Draws.HUDoverlayCardinals.Height / 4), Color.White, 1f, 1);
+                            DrawStringOutlined(dir, MelradexGame.Draw2D.Font, new Vector2(posX, BlockBase.Draws.HUDoverlayCardinals.Height / 4), Color.White, 1f, 1);
                            
-                            Rectangle rect = new Rectangle(sizeX, BlockBase.Draws.HUDoverlayCardinals.Height * 5 / 8, 20 / 5, 20);
+                            Rectangle rect = new Rectangle(posX, BlockBase.Draws.HUDoverlayCardinals.Height * 5 / 8, 20 / 5, 20);
                             rect.X -= 2;
                             rect.Y -= 10;
                             SB.Draw(
@@ -2360,7 +2360,7 @@ namespace BlockBase
                                 rect,
                                 Color.White);
 
-                            sizeX += X;
+                            posX += stepX;
                         }
                         SB.End();
 
@@ -2370,13 +2370,13 @@ namespace BlockBase
                         MelradexGame.Draw2D.Device.Clear(Color.Transparent);
                         SB.Begin(SpriteSortMode.Deferred, BlendState.AlphaBlend);
 
-                        int Y = BlockBase.Draws.HUDoverlayVertical.Height / 17;
-                        int sizeY = Y / 2;
+                        int stepY = BlockBase.Draws.HUDoverlayVertical.Height / 17;
+                        int posY = stepY / 2;
                         foreach (int value in new int[] {8, 7, 6, 5, 4, 3, 2, 1, 0, -1, -2, -3, -4, -5, -6, -7, -8})
                         {
-                            DrawStringOutlined((value > 0 ? "+" : "") + (value == 0 ? " " : "") + value, MelradexGame.Draw2D.Font, new Vector2(BlockBase.Draws.HUDoverlayVertical.Width * 3 / 4, sizeY), Color.White, 1f, 1);
+                            DrawStringOutlined((value > 0 ? "+" : "") + (value == 0 ? " " : "") + value, MelradexGame.Draw2D.Font, new Vector2(BlockBase.Draws.HUDoverlayVertical.Width * 3 / 4, posY), Color.White, 1f, 1);
 
-                            Rectangle rect = new Rectangle((int)(BlockBase.Draws.HUDoverlayVertical.Width * 0.35f), sizeY, 20, 20 / 5);
+                            Rectangle rect = new Rectangle((int)(BlockBase.Draws.HUDoverlayVertical.Width * 0.35f), posY, 20, 20 / 5);
                             rect.X -= 10;
                             rect.Y -= 2;
                             SB.Draw(
@@ -2394,7 +2394,7 @@ namespace BlockBase
                                 rect,
                                 Color.White);
 
-                            sizeY += Y;
+                            posY += stepY;
                         }
                         SB.End();
 
