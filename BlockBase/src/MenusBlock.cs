@@ -188,7 +188,7 @@ namespace BlockBase
                             viewport.Y, 
                             1,
                             viewport.Height), 
-                        MenusBlock.Garage.ColorByRatioStatic((float)x / (float)viewport.Width));
+                        MenusBlock.Garage.ColorByRatioStatic((float)x / viewport.Width));
                 }
             }
             
@@ -223,7 +223,7 @@ namespace BlockBase
                 return Color.Lerp(
                     MenusBlock.Garage.colorsBand[ratioIndex],
                     MenusBlock.Garage.colorsBand[ratioIndex + 1],
-                    Melradex.Utils.SmoothStep((ratio * ((float)MenusBlock.Garage.colorsBand.Length - 1)) % 1f));
+                    Melradex.Utils.SmoothStep((ratio * (MenusBlock.Garage.colorsBand.Length - 1)) % 1f));
             }
         }
 
@@ -1301,8 +1301,8 @@ namespace BlockBase
             {
                 List<Vertex> vertices = new List<Vertex>();
                 Vector3 scale = new Vector3(
-                    (float)this.Texture.Width / (float)MenusBlock.Background.Width * 1.1f,
-                    (float)this.Texture.Height / (float)MenusBlock.Background.Height * 1.1f, 
+                    (float)this.Texture.Width / MenusBlock.Background.Width * 1.1f,
+                    (float)this.Texture.Height / MenusBlock.Background.Height * 1.1f, 
                     1);
 
                 new Item(vertices, 0, Vector2.Zero, Vector2.One, Panel.RatioX, Panel.RatioY, Vector3.Zero, scale);
