@@ -117,10 +117,9 @@ namespace BlockBase
             }
 
             // begin rendering
-            var viewport = MelradexGame.ViewportSize;
             // ratioGlobal 0 puts the panel at the right viewport edge and 1 at x = 0; at 0.5 on a
             // 1280-wide view it starts at 640.
-            var loadScreenRectX = (int)MathHelper.Lerp(viewport.X, 0f, ratioGlobal);
+            var loadScreenRectX = (int)MathHelper.Lerp(MelradexGame.ViewportSize.X, 0f, ratioGlobal);
             MelradexGame.Draw2D.SpriteBatch.Draw(MelradexGame.Draw2D.BlankTex,
                 new Rectangle(loadScreenRectX, 0, MelradexGame.ViewportSizePoint.X, MelradexGame.ViewportSizePoint.Y), Color.Black);
 
@@ -173,8 +172,7 @@ namespace BlockBase
             // drawn at two thirds size.
             var masterRatio = MelradexGame.Viewport.Width/1920f;
             Rectangle destRect, sourceRect;
-            Rectangle viewport;
-            viewport = MelradexGame.Viewport;
+            Rectangle viewport = MelradexGame.Viewport;
             destRect = new Rectangle(
                 viewport.Center.X + (int)(startX - MelradexGame.splashLoadBG.Width*masterRatio/2),
                 MelradexGame.Viewport.Center.Y + (int)(MelradexGame.Viewport.Height*0.3f - MelradexGame.splashLoadBG.Height*masterRatio/2),

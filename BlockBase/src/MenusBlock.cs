@@ -523,7 +523,6 @@ namespace BlockBase
                     PanelGameSettingsDrawnValueDuration = NetGame.DurationIndex;
                     Vector3 columnsX = Melradex.MelradexGame.ViewportSize.X * new Vector3(0.25f, 0.50f, 0.625f);
                     
-                    float sizeY = Melradex.MelradexGame.ViewportSize.Y;
                     MenusBlock.DrawStringOutlined(
                         Melradex.Networking.Utils.IsHost ? "YOU ARE THE HOST" : "     WAIT FOR HOST TO\nCHOOSE GAME SETTINGS",
                         Melradex.MelradexGame.Draw2D.Font,
@@ -582,7 +581,6 @@ namespace BlockBase
                         try
                         {
                             sourceRect = p.NetPlayer.SourceRect;
-                            Texture2D playerListTexture = NetPlayerList.Render;
                         }
                         catch (Exception e)
                         {
@@ -703,8 +701,7 @@ namespace BlockBase
 
                 if (side && this.ID == IDotherGames)
                 {
-                    int newSelection = this.selection - Menu.IndexOfFirstSelectableItem(IDotherGames);
-                    RenderCallbacks.OtherGames.Selection = newSelection;
+                    RenderCallbacks.OtherGames.Selection = this.selection - Menu.IndexOfFirstSelectableItem(IDotherGames);
                 }
 
                 foreach (MenusBlock.Button b in buttons)
