@@ -53,7 +53,7 @@ namespace BlockBase
 
                 Player player = Player.LocalPlayer;
 
-                Matrix worldHandle = player.Movement.StateDisplay.Orientation(17);
+                Matrix worldHandle = player.Movement.StateDisplay.Orientation(Tank.IndexCannon);
                 Vector3 from = player.Movement.CannonExitPos;
                 int rayLength = 1;
                 for (; rayLength < 100; rayLength++)

@@ -656,7 +656,7 @@ namespace BlockBase
 
                 if (i < MaxShadedTanks && p.NetPlayer.Enabled)
                 {
-                    Matrix rot = p.Movement.StateDisplay.Orientation(1); //not the rotor orientationo
+                    Matrix rot = p.Movement.StateDisplay.Orientation(Tank.IndexBase); //not the rotor orientationo
                     // The eight probe points are the four horizontal axis directions at tank
                     // height and one unit lower, scaled by 3. Their chunks are the ones that
                     // receive this tank's shading pass.

@@ -66,7 +66,7 @@ namespace BlockBase
                     return;
                 // Compute runs on every update while Wanted is set, so position and time follow
                 // the current state until the shot is consumed.
-                Orientation = Player.Movement.StateSimulation.Orientation(Mask.CUANNON);
+                Orientation = Player.Movement.StateSimulation.Orientation(Tank.IndexCannon);
                 Position = Player.Movement.StateSimulation.ComputeCannonExitPosForFiring;
                 Time = (float)(Updates.Time.CurrentTime);
                 switch (GunType)
@@ -463,7 +463,7 @@ namespace BlockBase
             if (type == Type.Builder)
             {
                 BuilderSelectedBlockDistance = null;
-                Matrix Orientation = player.Movement.StateSimulation.Orientation(Mask.CUANNON);
+                Matrix Orientation = player.Movement.StateSimulation.Orientation(Tank.IndexCannon);
                 Vector3 posExitPos = player.Movement.CannonExitPos;
                 // Walks forward one unit at a time up to BuilderMaxLen and selects the first free
                 // cell that touches a solid neighbour.
@@ -849,9 +849,4 @@ namespace BlockBase
             return MathHelper.SmoothStep(0f, 1f, (type == g ? this.transition : (previous == g ? 1f - this.transition : 0f)));
         }
     }
-
-    /// <summary>
-    /// Vehicle part whose orientation aims the cannon.
-    /// </summary>
-    static class Mask { public const int CUANNON = Tank.IndexCannon; }
 }

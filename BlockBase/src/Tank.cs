@@ -790,7 +790,7 @@ namespace BlockBase
             Instances[player.Index].RotMatGun0 = new Vector3(gunOrientationRelativeToBase.M11, gunOrientationRelativeToBase.M12, gunOrientationRelativeToBase.M13);
             Instances[player.Index].RotMatGun1 = new Vector3(gunOrientationRelativeToBase.M21, gunOrientationRelativeToBase.M22, gunOrientationRelativeToBase.M23);
             Instances[player.Index].RotMatGun2 = new Vector3(gunOrientationRelativeToBase.M31, gunOrientationRelativeToBase.M32, gunOrientationRelativeToBase.M33);
-            var baseOrientation = player.Movement.StateDisplay.Orientation(1);
+            var baseOrientation = player.Movement.StateDisplay.Orientation(IndexBase);
             Instances[player.Index].RotMat0 = new Vector3(baseOrientation.M11, baseOrientation.M12, baseOrientation.M13);
             Instances[player.Index].RotMat1 = new Vector3(baseOrientation.M21, baseOrientation.M22, baseOrientation.M23);
             Instances[player.Index].RotMat2 = new Vector3(baseOrientation.M31, baseOrientation.M32, baseOrientation.M33);
