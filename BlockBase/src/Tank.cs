@@ -178,12 +178,12 @@ namespace BlockBase
 
         public static void LoadContent()
         {
-            Draws.Effect.Parameters["MaxPlayers"].SetValue(MaximumMajiastick.PlayersMaxCount);
+            Draws.Effect.Parameters["MaxPlayers"].SetValue(Player.MaxPlayers);
             // Colours are filled per part and then per player. Part 1 is always white, and part 3
             // copies part 2, which is why part 2 must be filled before part 3 in this loop. Parts
             // 0 and 2 get random picks, which may repeat between players.
             for (int i = 0; i < RobotAllColors.Length; i++)
-                for (int j = 0; j < MaximumMajiastick.PlayersMaxCount; j++)
+                for (int j = 0; j < Player.MaxPlayers; j++)
                     RobotAllColors[i][j] = i == 3 ? RobotAllColors[2][j] : i == 1 ? Color.White.ToVector3() : BotRandomColors[Utils.Random.Next(BotRandomColors.Length)];
             Flag.LoadContent();
             technique = Draws.Effect.Techniques[BlockData.Player.ShaderTechnique];
@@ -1037,9 +1037,4 @@ namespace BlockBase
             public static IndexBuffer IB;
         }
     }
-
-    /// <summary>
-    /// Player slots of the vehicle shader and its instance buffer.
-    /// </summary>
-    static class MaximumMajiastick { public const int PlayersMaxCount = Player.MaxPlayers; }
 }
