@@ -158,11 +158,11 @@ namespace BlockBase
 
         private static Vector3 RatioInBoundingBox(Model model, string meshName, Vector3 ratioFromMinToMax)
         {
-            var junk = BBoxOfMeshWithScaleApplied(model, meshName);
+            var bbox = BBoxOfMeshWithScaleApplied(model, meshName);
             return new Vector3(
-                MathHelper.Lerp(junk.Min.X, junk.Max.X, ratioFromMinToMax.X),
-                MathHelper.Lerp(junk.Min.Y, junk.Max.Y, ratioFromMinToMax.Y),
-                MathHelper.Lerp(junk.Min.Z, junk.Max.Z, ratioFromMinToMax.Z)
+                MathHelper.Lerp(bbox.Min.X, bbox.Max.X, ratioFromMinToMax.X),
+                MathHelper.Lerp(bbox.Min.Y, bbox.Max.Y, ratioFromMinToMax.Y),
+                MathHelper.Lerp(bbox.Min.Z, bbox.Max.Z, ratioFromMinToMax.Z)
                 );
         }
 
@@ -202,10 +202,10 @@ namespace BlockBase
                 Instances[i] = new VertexVehicle(i);
             // The source triangles are read back from the first mesh part's shared buffers. Those
             // buffers are disposed at the end, once every part has been copied.
-            ushort[] _front = new ushort[((ModelMesh)model.Meshes[0]).MeshParts[0].IndexBuffer.IndexCount];
-            ((ModelMesh)model.Meshes[0]).MeshParts[0].IndexBuffer.GetData<ushort>(_front);
-            VertexPositionNormal[] _all = new VertexPositionNormal[((ModelMesh)model.Meshes[0]).MeshParts[0].VertexBuffer.VertexCount];
-            ((ModelMesh)model.Meshes[0]).MeshParts[0].VertexBuffer.GetData<VertexPositionNormal>(_all);
+            ushort[] allIndices = new ushort[((ModelMesh)model.Meshes[0]).MeshParts[0].IndexBuffer.IndexCount];
+            ((ModelMesh)model.Meshes[0]).MeshParts[0].IndexBuffer.GetData<ushort>(allIndices);
+            VertexPositionNormal[] allVertices = new VertexPositionNormal[((ModelMesh)model.Meshes[0]).MeshParts[0].VertexBuffer.VertexCount];
+            ((ModelMesh)model.Meshes[0]).MeshParts[0].VertexBuffer.GetData<VertexPositionNormal>(allVertices);
             VertexModel[] newVertices; ushort[] newIndices;
             AllocateVBI(model, out newVertices, out newIndices);
             int indexOffset = 0;
@@ -235,8 +235,8 @@ namespace BlockBase
             ChopperCollSpherePos = CenterOfBoundingBox(model, "Z_COLL_SPHERE");
             ChopperCenterPos = CenterOfBoundingBox(model, "Z_CENTER_POS");
             ChopperCannonStartPos = CenterOfBoundingBox(model, "GUNMOUNT");
-            var junk = BBoxOfMeshWithScaleApplied(model, "GUN");
-            ChopperCannonLength = Math.Abs(junk.Min.Z - junk.Max.Z);
+            var gunBox = BBoxOfMeshWithScaleApplied(model, "GUN");
+            ChopperCannonLength = Math.Abs(gunBox.Min.Z - gunBox.Max.Z);
             ChopperCameraOffset = CenterOfBoundingBox(model, "Z_CAM_POS3");
             ChopperCameraOffsetSafe = CenterOfBoundingBox(model, "Z_CAM_POS_SAFE");
             // The main rotor centre takes Z from ROTOR_BASE and Y from the blade mesh, and keeps X
@@ -291,45 +291,45 @@ namespace BlockBase
             // The values below are per-part ambient multipliers that CreateVBIforPart captures.
             // The order of assignments and calls decides which parts get which shading.
             AdditionalAmbientShading = 0.2f;
-            indexOffset = CreateVBIforPart(model, "BLACK_MIRROR", _front, _all, newIndices, newVertices, 0, indexOffset);
-            indexOffset = CreateVBIforPart(model, "BLACK_MIRROR_2", _front, _all, newIndices, newVertices, 0, indexOffset);
-            indexOffset = CreateVBIforPart(model, "ROTOR_BASE_TAIL", _front, _all, newIndices, newVertices, 0, indexOffset);
+            indexOffset = CreateVBIforPart(model, "BLACK_MIRROR", allIndices, allVertices, newIndices, newVertices, 0, indexOffset);
+            indexOffset = CreateVBIforPart(model, "BLACK_MIRROR_2", allIndices, allVertices, newIndices, newVertices, 0, indexOffset);
+            indexOffset = CreateVBIforPart(model, "ROTOR_BASE_TAIL", allIndices, allVertices, newIndices, newVertices, 0, indexOffset);
 
             AdditionalAmbientShading = 0.2f;
-            indexOffset = CreateVBIforPart(model, "INSIDE", _front, _all, newIndices, newVertices, 0, indexOffset);
+            indexOffset = CreateVBIforPart(model, "INSIDE", allIndices, allVertices, newIndices, newVertices, 0, indexOffset);
 
             AdditionalAmbientShading = 1;
-            indexOffset = CreateVBIforPart(model, "CHAIR", _front, _all, newIndices, newVertices, ChopperPartIndex_Chair, indexOffset);
-            indexOffset = CreateVBIforPart(model, "CHASSIS_MIRROR", _front, _all, newIndices, newVertices, 2, indexOffset);
-            indexOffset = CreateVBIforPart(model, "CHASSIS_TAIL", _front, _all, newIndices, newVertices, 3, indexOffset);
+            indexOffset = CreateVBIforPart(model, "CHAIR", allIndices, allVertices, newIndices, newVertices, ChopperPartIndex_Chair, indexOffset);
+            indexOffset = CreateVBIforPart(model, "CHASSIS_MIRROR", allIndices, allVertices, newIndices, newVertices, 2, indexOffset);
+            indexOffset = CreateVBIforPart(model, "CHASSIS_TAIL", allIndices, allVertices, newIndices, newVertices, 3, indexOffset);
 
             AdditionalAmbientShading = 0.6f;
-            indexOffset = CreateVBIforPart(model, "CONSOLES_GRAY", _front, _all, newIndices, newVertices, 0, indexOffset);
+            indexOffset = CreateVBIforPart(model, "CONSOLES_GRAY", allIndices, allVertices, newIndices, newVertices, 0, indexOffset);
             AdditionalAmbientShading = 0.2f;
-            indexOffset = CreateVBIforPart(model, "CONSOLES_BLACK", _front, _all, newIndices, newVertices, 0, indexOffset);
+            indexOffset = CreateVBIforPart(model, "CONSOLES_BLACK", allIndices, allVertices, newIndices, newVertices, 0, indexOffset);
             AdditionalAmbientShading = 1;
-            indexOffset = CreateVBIforPart(model, "COCKPIT", _front, _all, newIndices, newVertices, 5, indexOffset);
-            indexOffset = CreateVBIforPart(model, "OUTBOARD_MOTORS", _front, _all, newIndices, newVertices, 4, indexOffset);
+            indexOffset = CreateVBIforPart(model, "COCKPIT", allIndices, allVertices, newIndices, newVertices, 5, indexOffset);
+            indexOffset = CreateVBIforPart(model, "OUTBOARD_MOTORS", allIndices, allVertices, newIndices, newVertices, 4, indexOffset);
 
             AdditionalAmbientShading = 0.6f;
-            indexOffset = CreateVBIforPart(model, "GRAYLIGHT", _front, _all, newIndices, newVertices, 0, indexOffset);
+            indexOffset = CreateVBIforPart(model, "GRAYLIGHT", allIndices, allVertices, newIndices, newVertices, 0, indexOffset);
 
 
-            indexOffset = CreateVBIforPart(model, "TURBINE", _front, _all, newIndices, newVertices, 0, indexOffset);
-            indexOffset = CreateVBIforPart(model, "ROTOR_BASE", _front, _all, newIndices, newVertices, 0, indexOffset);
+            indexOffset = CreateVBIforPart(model, "TURBINE", allIndices, allVertices, newIndices, newVertices, 0, indexOffset);
+            indexOffset = CreateVBIforPart(model, "ROTOR_BASE", allIndices, allVertices, newIndices, newVertices, 0, indexOffset);
             AdditionalAmbientShading = 1;
-            indexOffset = CreateVBIforPart(model, "TAIL_THING", _front, _all, newIndices, newVertices, 0, indexOffset);
-            indexOffset = CreateVBIforPart(model, "TAIL_THING_2", _front, _all, newIndices, newVertices, 0, indexOffset);
+            indexOffset = CreateVBIforPart(model, "TAIL_THING", allIndices, allVertices, newIndices, newVertices, 0, indexOffset);
+            indexOffset = CreateVBIforPart(model, "TAIL_THING_2", allIndices, allVertices, newIndices, newVertices, 0, indexOffset);
 
-            indexOffset = CreateVBIforPart(model, "WHITE", _front, _all, newIndices, newVertices, 0, indexOffset);
-            indexOffset = CreateVBIforPart(model, "WHITE_MIRROR", _front, _all, newIndices, newVertices, 0, indexOffset);
+            indexOffset = CreateVBIforPart(model, "WHITE", allIndices, allVertices, newIndices, newVertices, 0, indexOffset);
+            indexOffset = CreateVBIforPart(model, "WHITE_MIRROR", allIndices, allVertices, newIndices, newVertices, 0, indexOffset);
 
             AdditionalAmbientShading = 0.3f;
-            indexOffset = CreateVBIforPart(model, "GUN", _front, _all, newIndices, newVertices, 8, indexOffset);
+            indexOffset = CreateVBIforPart(model, "GUN", allIndices, allVertices, newIndices, newVertices, 8, indexOffset);
             AdditionalAmbientShading = 0.2f;
-            indexOffset = CreateVBIforPart(model, "GUN2", _front, _all, newIndices, newVertices, 8, indexOffset);
+            indexOffset = CreateVBIforPart(model, "GUN2", allIndices, allVertices, newIndices, newVertices, 8, indexOffset);
             AdditionalAmbientShading = 1;
-            indexOffset = CreateVBIforPart(model, "GUNMOUNT", _front, _all, newIndices, newVertices, 8, indexOffset);
+            indexOffset = CreateVBIforPart(model, "GUNMOUNT", allIndices, allVertices, newIndices, newVertices, 8, indexOffset);
 
             // Runs after the merged parts, because it sets AdditionalAmbientShading and
             // ComputeNormals as side effects.
