@@ -202,10 +202,10 @@ namespace BlockBase
                 Instances[i] = new VertexVehicle(i);
             // The source triangles are read back from the first mesh part's shared buffers. Those
             // buffers are disposed at the end, once every part has been copied.
-            ushort[] allIndices = new ushort[((ModelMesh)model.Meshes[0]).MeshParts[0].IndexBuffer.IndexCount];
-            ((ModelMesh)model.Meshes[0]).MeshParts[0].IndexBuffer.GetData<ushort>(allIndices);
-            VertexPositionNormal[] allVertices = new VertexPositionNormal[((ModelMesh)model.Meshes[0]).MeshParts[0].VertexBuffer.VertexCount];
-            ((ModelMesh)model.Meshes[0]).MeshParts[0].VertexBuffer.GetData<VertexPositionNormal>(allVertices);
+            ushort[] allIndices = new ushort[model.Meshes[0].MeshParts[0].IndexBuffer.IndexCount];
+            model.Meshes[0].MeshParts[0].IndexBuffer.GetData<ushort>(allIndices);
+            VertexPositionNormal[] allVertices = new VertexPositionNormal[model.Meshes[0].MeshParts[0].VertexBuffer.VertexCount];
+            model.Meshes[0].MeshParts[0].VertexBuffer.GetData<VertexPositionNormal>(allVertices);
             VertexModel[] newVertices; ushort[] newIndices;
             AllocateVBI(model, out newVertices, out newIndices);
             int indexOffset = 0;
@@ -346,8 +346,8 @@ namespace BlockBase
             TankPart.VB.SetData<VertexModel>(newVertices);
             TankPart.IB.SetData<ushort>(newIndices);
             VertexBufferBinding = Drawing3D_V2.CreateVertexBufferBinding(TankPart.VB, InstancesVB);
-            ((ModelMesh)model.Meshes[0]).MeshParts[0].VertexBuffer.Dispose();
-            ((ModelMesh)model.Meshes[0]).MeshParts[0].IndexBuffer.Dispose();
+            model.Meshes[0].MeshParts[0].VertexBuffer.Dispose();
+            model.Meshes[0].MeshParts[0].IndexBuffer.Dispose();
         }
 
         private struct MeshNameAndIndex
@@ -372,7 +372,7 @@ namespace BlockBase
         {
             MeshNameAndIndex mi = new MeshNameAndIndex(meshName, ChopperPartIndex_RotatingMain, 1f);
             ModelMesh mesh = model.Meshes[mi.Name];
-            ModelMeshPart meshPart = ((ModelMesh)mesh).MeshParts[0];
+            ModelMeshPart meshPart = mesh.MeshParts[0];
             Matrix localTransform = mesh.ParentBone.Transform;
 
             ushort[] indices = new ushort[meshPart.IndexBuffer.IndexCount];
