@@ -650,11 +650,11 @@ namespace BlockBase
 
             // The second pass, used only for double-sided meshes, repeats the same triangles with
             // reversed winding so they survive back-face culling from both sides.
-            for (int yes = 0; yes <= (doubleSided ? 1 : 0); yes++)
+            for (int pass = 0; pass <= (doubleSided ? 1 : 0); pass++)
             {
                 // Moves the write position past the front-facing copy. The return value adds one
                 // more mesh length, so the total equals two copies.
-                if (yes == 1)
+                if (pass == 1)
                     indexOffset += (meshPart.PrimitiveCount * 3);
                 for (int i = 0; i < meshPart.PrimitiveCount; i++)
                 {
@@ -662,8 +662,8 @@ namespace BlockBase
                     newIndices[indexOffset + _index0] = (ushort)(indexOffset + _index0);
                     // Swapping index slots 1 and 2 on the second pass reverses the winding of the
                     // duplicate triangle.
-                    newIndices[indexOffset + _index0 + 1] = (ushort)(indexOffset + _index0 + ((yes == 1) ? 2 : 1));
-                    newIndices[indexOffset + _index0 + 2] = (ushort)(indexOffset + _index0 + ((yes == 1) ? 1 : 2)); //readjust 1 and 2 if StartIndex odd
+                    newIndices[indexOffset + _index0 + 1] = (ushort)(indexOffset + _index0 + ((pass == 1) ? 2 : 1));
+                    newIndices[indexOffset + _index0 + 2] = (ushort)(indexOffset + _index0 + ((pass == 1) ? 1 : 2)); //readjust 1 and 2 if StartIndex odd
 
                     Vector3 x, y, z, normal, normal2, normal3;
                     ModelAmbientOcclusion.ExtractFaceInfoFromVB(
@@ -686,7 +686,7 @@ namespace BlockBase
                         // is flipped again for the back-facing copy and for mirrored geometry, so
                         // it stays on the visible side.
                         Vector3 totalNormal = new Plane(x, z, y).Normal * new Vector3(-1, 1, -1);
-                        if (yes == 1)
+                        if (pass == 1)
                             totalNormal *= -1;
                         if (mirrorX)
                             totalNormal *= -1;
