@@ -56,8 +56,7 @@ namespace BlockBase
             for (int i = 0; i < vertexCount; i++)
             {
                 SpecialBlocks.Vertex.Type type = (SpecialBlocks.Vertex.Type)VertexDataArray[i].UnpackType;
-                bool remove = false;
-                    remove = Updates.Time.TimeSince(VertexDataArray[i].StartTime) > SpecialBlocks.Vertex.LifeTimes[(int)type];
+                bool remove = Updates.Time.TimeSince(VertexDataArray[i].StartTime) > SpecialBlocks.Vertex.LifeTimes[(int)type];
                 if (!remove)
                 {
                     if (index != i) VertexDataArray[index] = VertexDataArray[i];

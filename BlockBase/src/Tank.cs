@@ -645,8 +645,7 @@ namespace BlockBase
             bbox.Min = bbox.Min * GlobalPlayerScale; bbox.Max = bbox.Max * GlobalPlayerScale;
 
 
-            bool doubleSided = false;
-            doubleSided = IsDoubleSided(meshName);
+            bool doubleSided = IsDoubleSided(meshName);
 
             // The second pass, used only for double-sided meshes, repeats the same triangles with
             // reversed winding so they survive back-face culling from both sides.
