@@ -484,7 +484,7 @@ namespace BlockBase
                 }
             }
 
-            int nameSplaned = 0;
+            int namesDrawn = 0;
             for (int i = 0; i < NamesToDraw.Count; i++)
             {
                 var n = NamesToDraw[i];
@@ -492,7 +492,7 @@ namespace BlockBase
                 // A name is hidden if it lies within 1/20 of the screen width of any name later in
                 // the list, which is nearer, since the list is sorted far to near. The loop
                 // counter starts at i+1, so each name is only compared with the ones after it.
-                for (int j = NamesToDraw.Count - 1; j > nameSplaned; j--)
+                for (int j = NamesToDraw.Count - 1; j > namesDrawn; j--)
                 {
                     if (Vector2.Distance(new Vector2(n.ScreenPosAbove.X, n.ScreenPosAbove.Y), new Vector2(NamesToDraw[j].ScreenPosAbove.X, NamesToDraw[j].ScreenPosAbove.Y)) < MelradexGame.ViewportSize.X / 20)
                     {
@@ -505,7 +505,7 @@ namespace BlockBase
                 // Opacity moves by 1/15 per frame toward 0 or 1, so a name takes 15 frames to fade
                 // fully in or out.
                 p.ObscuredRatio = Utils.clampRatio(p.ObscuredRatio + (1f / 15f) * (p.Movement.Dead || obscureName || isTooCloseToNameDrawn || ObscuredByGUI(new Vector2(n.ScreenPosAbove.X, n.ScreenPosAbove.Y)) ? -1 : 1));
-                nameSplaned++;
+                namesDrawn++;
                 // The name and flag textures hold 8 rows, one per player index. The source
                 // rectangle selects row n.Index.
                 MelradexGame.Draw2D.SpriteBatch.Draw(GUI.Names.TextureForOutsideUse, new Vector2(n.ScreenPosAbove.X, n.ScreenPosAbove.Y) - Vector2.UnitY * 20, new Rectangle?(new Rectangle(0, n.Index * GUI.Names.TextureForOutsideUse.Height / 8, GUI.Names.TextureForOutsideUse.Width, GUI.Names.TextureForOutsideUse.Height / 8)),
@@ -665,10 +665,10 @@ namespace BlockBase
                         Vector3 beneathChopper = p.Movement.StateDisplay.position + CornerApproximatePos(ref rot, ref j) * 3;
                         // Dividing the block coordinate by the chunk size gives the chunk index.
                         // Points outside the chunk array are dropped below.
-                        Point3D block3 = Point3D.ConvertFromFloat(beneathChopper) / Block.ChunkSize;
-                        if (block3.X >= 0 && block3.X < LevelData.Current.SizeOfChunkArray.X &&
-                            block3.Y >= 0 && block3.Y < LevelData.Current.SizeOfChunkArray.Y &&
-                            block3.Z >= 0 && block3.Z < LevelData.Current.SizeOfChunkArray.Z)
+                        Point3D chunkIndex = Point3D.ConvertFromFloat(beneathChopper) / Block.ChunkSize;
+                        if (chunkIndex.X >= 0 && chunkIndex.X < LevelData.Current.SizeOfChunkArray.X &&
+                            chunkIndex.Y >= 0 && chunkIndex.Y < LevelData.Current.SizeOfChunkArray.Y &&
+                            chunkIndex.Z >= 0 && chunkIndex.Z < LevelData.Current.SizeOfChunkArray.Z)
                         {
                             //test if already exist; redondant chunks will be culled in the shader
                             bool alreadyExist = false;
@@ -677,11 +677,11 @@ namespace BlockBase
                             // dropped.
                             for (int k = 0; !alreadyExist && k < ChunksWithShadingCount; k++)
                             {
-                                alreadyExist = ChunksWithShading[k] == block3;
+                                alreadyExist = ChunksWithShading[k] == chunkIndex;
                             }
                             if (!alreadyExist && ChunksWithShadingCount < ChunksWithShading.Length)
                             {
-                                ChunksWithShading[ChunksWithShadingCount++] = block3;
+                                ChunksWithShading[ChunksWithShadingCount++] = chunkIndex;
                             }
                         }
                     }
