@@ -142,7 +142,7 @@ namespace BlockBase
             {
                 // Shading ratios rise along a 1.5-power curve from 0.2 to 1 over 16 steps.
                 // Example: i=8 gives (8/15)^1.5, about 0.39, for a lerp of about 0.51.
-                float ratio = (float)i / (float)(shadingRatios.Length - 1);
+                float ratio = (float)i / (shadingRatios.Length - 1);
                 ratio = (float)Math.Pow(ratio, 1.5);
                 shadingRatios[i] = MathHelper.Lerp(0.2f, 1f, ratio);
             }
@@ -210,15 +210,15 @@ namespace BlockBase
             // go to the right end and columns 100–399 fill from the left.
             int split = (int)(destRect.Width * wrapRatio);
             //left part
-            MelradexGame.Draw2D.SpriteBatch.Draw(tex, new Rectangle(destRect.X + destRect.Width - split, destRect.Y, split, destRect.Height), new Rectangle?(new Rectangle(0, 0, split, tex.Height)), color);
+            MelradexGame.Draw2D.SpriteBatch.Draw(tex, new Rectangle(destRect.X + destRect.Width - split, destRect.Y, split, destRect.Height), new Rectangle(0, 0, split, tex.Height), color);
             //right part
             destRect.Width = destRect.Width - split;
-            MelradexGame.Draw2D.SpriteBatch.Draw(tex, destRect, new Rectangle?(new Rectangle(split, 0, tex.Width - split, tex.Height)), color);
+            MelradexGame.Draw2D.SpriteBatch.Draw(tex, destRect, new Rectangle(split, 0, tex.Width - split, tex.Height), color);
         }
 
         private static void DrawAngleUpDown(Texture2D tex, Vector2 centerPos, Color color, float rotCurrent, float rotMin, float rotMax)
         {
-            float absMajor = (float)Math.Max(Math.Abs(rotMin), Math.Abs(rotMax));
+            float absMajor = Math.Max(Math.Abs(rotMin), Math.Abs(rotMax));
             // Maps the cannon angle onto [0,1] using the larger limit magnitude, so 0 rad sits at
             // 0.5. Remapping it to (r+0.5)/2 compresses this into [0.25,0.75], half of the
             // texture's travel.
@@ -242,7 +242,7 @@ namespace BlockBase
                 destRect.Height -= overflowDown;
                 drawClampRect.Height -= overflowDown;
             }
-            MelradexGame.Draw2D.SpriteBatch.Draw(tex, destRect, new Rectangle?(drawClampRect), color);
+            MelradexGame.Draw2D.SpriteBatch.Draw(tex, destRect, drawClampRect, color);
         }
 
         public static void Draw(GameTime gameTime)
@@ -508,9 +508,9 @@ namespace BlockBase
                 namesDrawn++;
                 // The name and flag textures hold 8 rows, one per player index. The source
                 // rectangle selects row n.Index.
-                MelradexGame.Draw2D.SpriteBatch.Draw(GUI.Names.TextureForOutsideUse, new Vector2(n.ScreenPosAbove.X, n.ScreenPosAbove.Y) - Vector2.UnitY * 20, new Rectangle?(new Rectangle(0, n.Index * GUI.Names.TextureForOutsideUse.Height / 8, GUI.Names.TextureForOutsideUse.Width, GUI.Names.TextureForOutsideUse.Height / 8)),
+                MelradexGame.Draw2D.SpriteBatch.Draw(GUI.Names.TextureForOutsideUse, new Vector2(n.ScreenPosAbove.X, n.ScreenPosAbove.Y) - Vector2.UnitY * 20, new Rectangle(0, n.Index * GUI.Names.TextureForOutsideUse.Height / 8, GUI.Names.TextureForOutsideUse.Width, GUI.Names.TextureForOutsideUse.Height / 8),
                     Color.White * p.ObscuredRatio, 0f, new Vector2(GUI.Names.TextureForOutsideUse.Width / 2, GUI.Names.TextureForOutsideUse.Height / 8 / 2), 1f, SpriteEffects.None, 0);
-                MelradexGame.Draw2D.SpriteBatch.Draw(Flag.Render, new Vector2(n.ScreenPosAbove.X, n.ScreenPosAbove.Y) - Vector2.UnitX * 90 - Vector2.UnitY * 20, new Rectangle?(new Rectangle(0, n.Index * Flag.Render.Height / 8, Flag.Render.Width, Flag.Render.Height / 8)),
+                MelradexGame.Draw2D.SpriteBatch.Draw(Flag.Render, new Vector2(n.ScreenPosAbove.X, n.ScreenPosAbove.Y) - Vector2.UnitX * 90 - Vector2.UnitY * 20, new Rectangle(0, n.Index * Flag.Render.Height / 8, Flag.Render.Width, Flag.Render.Height / 8),
                     Color.White * p.ObscuredRatio, 0f, new Vector2(Flag.Render.Width / 2, Flag.Render.Height / 8 / 2), 0.5f, SpriteEffects.None, 0);
                 MelradexGame.Draw2D.DrawStringOutlined(n.Distance.ToString() + " BLK", MelradexGame.Draw2D.Font,
                     new Vector2(n.ScreenPosBelow.X, n.ScreenPosBelow.Y + 20), Color.White, 0.75f * (float)Math.Pow(p.ObscuredRatio, 3), 1);
@@ -527,7 +527,7 @@ namespace BlockBase
             int stateCount = Math.Min(200, (int)distance);
             for (int i = 1; i < stateCount; i++)
             {
-                Vector3 interpos = Vector3.Lerp(a, b, (float)i / (float)stateCount);
+                Vector3 interpos = Vector3.Lerp(a, b, (float)i / stateCount);
                 if (LevelData.Current.IsSolid(new Point3D((int)interpos.X, (int)interpos.Y, (int)interpos.Z)))
                 {
                     return true;

@@ -474,7 +474,7 @@ namespace BlockBase
                     if (Gun.BuilderPosAvailable(nextPoint, Orientation.Forward, out fullType))
                     {
                         BuilderSelectedColor = (byte)fullType;
-                        BuilderSelectedBlockDistance = (float)i;
+                        BuilderSelectedBlockDistance = i;
                         BuilderSelectedBlock = nextPoint.ToVector3;
                         break;
                     }

@@ -393,7 +393,7 @@ namespace BlockBase
             bool mirrorX = false;
             for (int h = 0; h < rotorPaleCount; h++)
             {
-                Matrix transform = Melradex.MyMath.MatrixRotationYCenter(ChopperRotorMainCenter, MathHelper.TwoPi * h / (float)rotorPaleCount);
+                Matrix transform = Melradex.MyMath.MatrixRotationYCenter(ChopperRotorMainCenter, MathHelper.TwoPi * h / rotorPaleCount);
                 for (int i = 0; i < meshPart.PrimitiveCount; i++)
                 {
                     int _index0 = i * 3;
