@@ -621,9 +621,9 @@ namespace BlockBase
             // nearest tank casts a shadow. This saves shader work.
             int countOfPlayersWitShadow
                 = (LevelData.Loading || WasRunningSlowlyRecently(LevelData.RecentExplosions.MaxTime)) ? //speed optimizations show no shadowing only 1 player
-                1 : Math.Min(MaxShadedTanks, 8);
+                1 : Math.Min(MaxShadedTanks, Player.MaxPlayers);
 
-            for (int i = 0; i < 8; i++)
+            for (int i = 0; i < Player.MaxPlayers; i++)
             {
                 Vector3 p = Movement.AllPositions[i];
                 float distance = Vector3.Distance(p, MelradexGame.Instance.Camera.Pos);

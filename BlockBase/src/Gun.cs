@@ -683,7 +683,7 @@ namespace BlockBase
                 Vector3 rd = Vector3.Transform(rt, Matrix.CreateFromAxisAngle(player.Movement.StateDisplay.orientationGuns.Forward, i));
                 ParticleBlocks.Add_Parallel(SpecialBlocks.Vertex.NewParticleShoot(cannonExitPos + (rd * 1f * 0.05f) // Cannon Dynamic scaling in TankBase/Tank.cs
                     + (player.Movement.StateDisplay.orientationGuns.Forward * Tank.BoundUp * 0.3f) // ~ 0.3f * cannonLength in TankBase/AnimationCloset.cs
-                    , (rd * SpecialBlocks.Vertex.Speeds[5]) + (player.Movement.StateDisplay.velocity * 4.0f)));
+                    , (rd * SpecialBlocks.Vertex.Speeds[(int)SpecialBlocks.Vertex.Type.ParticleShoot]) + (player.Movement.StateDisplay.velocity * 4.0f)));
             }
             // Records remote players' cannon shots so their recoil and cooldown timers follow the
             // shot.
