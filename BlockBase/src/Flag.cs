@@ -19,7 +19,7 @@ namespace BlockBase {
     public static void LoadContent () {
       MelradexFace = MelradexGame.ContentManager.Load<Texture2D> ("UI/MyFace");
       // One column of eight 64-pixel squares, 64 wide and 512 tall.
-      Render = Drawing3D_V2.NewRenderTarget (Size, Size * 8, 0);
+      Render = Drawing3D_V2.NewRenderTarget (Size, Size * Player.MaxPlayers, 0);
       Draws.Effect.Parameters["TankFlag"].SetValue (Render);
     }
     

@@ -195,7 +195,7 @@ namespace BlockBase
             InstancesVB = new DynamicVertexBuffer(
                 BlockData.LevelData.Device, 
                 VertexVehicle.VertexDeclaration, 
-                8, 
+                Player.MaxPlayers, 
                 BufferUsage.WriteOnly);
             Instances = new VertexVehicle[InstancesVB.VertexCount];
             for (int i = 0; i < Instances.Length; i++)
