@@ -237,13 +237,13 @@ namespace BlockBase
                         // The landing point is computed from the quarter-life time, not the
                         // current time, so the block lands at the same cell every frame.
                         Vector3 position = projectileVertex.InitialPosition + projectileVertex.InitialVelo * SpecialBlocks.Vertex.LifeTimes[(int)SpecialBlocks.Vertex.Type.BuilderProjectile] / 4f;
-                        Point3D returnVal = Point3D.FromVector3(position);
+                        Point3D landingPos = Point3D.FromVector3(position);
                         // Bits 4 to 7 of Info hold the block type to build.
                         Block.Type lastBuiltType = (Block.Type)((v >> 4) & 15);
-                        LevelData.Current.Set(returnVal, lastBuiltType);
+                        LevelData.Current.Set(landingPos, lastBuiltType);
                         // A negative index means the pending entry is missing; it is logged and
                         // the list is left as is.
-                        int toRemove = Gun.NotYetCommited(returnVal);
+                        int toRemove = Gun.NotYetCommited(landingPos);
                         if (toRemove < 0)
                         {
                             System.Console.WriteLine("IMPOSSIBLE"); // see Gun directly updating entry
@@ -252,7 +252,7 @@ namespace BlockBase
                             CreatedBlocksNotYetCommited.RemoveAt(toRemove);
                         // Adding 2^11 moves the state off 0, so the block is never placed twice.
                         projectileVertex.Info += Block.PowersOf2[11];
-                        ChunkRebuild.AddBlock_Parallel(new Block.BlockAndColor(returnVal, lastBuiltType, (byte)0, 0, false));
+                        ChunkRebuild.AddBlock_Parallel(new Block.BlockAndColor(landingPos, lastBuiltType, 0, 0, false));
                     }
                 }
                 dead = false;
@@ -263,12 +263,12 @@ namespace BlockBase
             if (type == SpecialBlocks.Vertex.Type.ParticleEmitter)
             {
                 // draw particle emitter
-                Vector3 veloDir = projectileVertex.ComputePositionWithGameTime((float)SpecialBlocks.GameTimeUnpausedPrevious);
+                Vector3 previousPos = projectileVertex.ComputePositionWithGameTime((float)SpecialBlocks.GameTimeUnpausedPrevious);
                 Vector3 newPos = projectileVertex.ComputePositionWithGameTime((float)SpecialBlocks.GameTimeUnpaused);
-                Vector3 translation = newPos - veloDir;
+                Vector3 translation = newPos - previousPos;
                                 
                 // Add actual particles
-                AddParticlesProjTrail(5, veloDir, newPos, translation, false);
+                AddParticlesProjTrail(5, previousPos, newPos, translation, false);
 
                 dead = false;
                 return;
@@ -332,8 +332,8 @@ namespace BlockBase
             // start so every frame advances at least one block.
             int posStartOfFrameFirstBlockIndex = (int)((gameTimePreviousParameter - projectileVertex.StartTime) / SpecialBlocks.ProjTimeNeededToMoveOneBlock(type));
             int posEndOfFrameFirstBlockIndex = Math.Max(posStartOfFrameFirstBlockIndex + 1, (int)((gameTimeCurrentParameter - projectileVertex.StartTime) / SpecialBlocks.ProjTimeNeededToMoveOneBlock(type)));
-            Vector3 posStartOfFrame = projectileVertex.ComputePositionWithElapsedTime((float)posStartOfFrameFirstBlockIndex * SpecialBlocks.ProjTimeNeededToMoveOneBlock(type));
-            Vector3 posEndOfFrame = projectileVertex.ComputePositionWithElapsedTime((float)posEndOfFrameFirstBlockIndex * SpecialBlocks.ProjTimeNeededToMoveOneBlock(type));
+            Vector3 posStartOfFrame = projectileVertex.ComputePositionWithElapsedTime(posStartOfFrameFirstBlockIndex * SpecialBlocks.ProjTimeNeededToMoveOneBlock(type));
+            Vector3 posEndOfFrame = projectileVertex.ComputePositionWithElapsedTime(posEndOfFrameFirstBlockIndex * SpecialBlocks.ProjTimeNeededToMoveOneBlock(type));
             Vector3 translation = posEndOfFrame - posStartOfFrame;
             float norm = translation.Length();
             if (norm <= 0)
@@ -377,7 +377,7 @@ namespace BlockBase
                 // is still detected.
                 for (int i = posStartOfFrameFirstBlockIndex + 0; i <= posEndOfFrameFirstBlockIndex + 1; i++)
                 {
-                    Vector3 position = projectileVertex.ComputePositionWithElapsedTime((float)i * SpecialBlocks.ProjTimeNeededToMoveOneBlock(type));
+                    Vector3 position = projectileVertex.ComputePositionWithElapsedTime(i * SpecialBlocks.ProjTimeNeededToMoveOneBlock(type));
                     Point3D intPos = Point3D.FromVector3(position);
                     // Anything below Y 0 counts as ground and stops the projectile.
                     if (intPos.Y < 0 || LevelData.Current.IsSolid(intPos))
@@ -395,10 +395,10 @@ namespace BlockBase
                                 {
                                     // Water or air at the hit cell uses particle code 2; otherwise
                                     // code 1.
-                                    int min2small5al = (LevelData.Current.Get(intPos) == Block.Type.Water || LevelData.Current.Get(intPos) == Block.Type.Air ? 2 : 1);
+                                    int smallParticleCode = (LevelData.Current.Get(intPos) == Block.Type.Water || LevelData.Current.Get(intPos) == Block.Type.Air ? 2 : 1);
                                     // Shotgun hits throw four debris bursts, machine gun hits one.
                                     for (int j = 0; j < (type == SpecialBlocks.Vertex.Type.ShotgunProjectile ? 4 : 1); j++)
-                                        HandleMachineGunProjectileCollision_Parallel(intPos, min2small5al, translation);
+                                        HandleMachineGunProjectileCollision_Parallel(intPos, smallParticleCode, translation);
                                 }
                                 break;
 
