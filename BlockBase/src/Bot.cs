@@ -74,9 +74,9 @@ namespace BlockBase
         {
             switch (gunParameter)
             {
-                case Gun.Type.MG: return Vertex.Speeds[3];
-                case Gun.Type.Mortar: return Vertex.Speeds[0];
-                case Gun.Type.Shotgun: return Vertex.Speeds[9];
+                case Gun.Type.MG: return Vertex.Speeds[(int)Vertex.Type.MachineGunProjectile];
+                case Gun.Type.Mortar: return Vertex.Speeds[(int)Vertex.Type.CannonProjectile];
+                case Gun.Type.Shotgun: return Vertex.Speeds[(int)Vertex.Type.ShotgunProjectile];
             }
             return 1;
         }
@@ -181,13 +181,13 @@ namespace BlockBase
 
                 if (Vector3.Distance(current, previousPosition) < 4)
                 {
-                    int targetPlayer = target.Index;
+                    int previousTargetIndex = target.Index;
                     // At most six random tries; if none passes, the last pick stays even if it is
                     // the bot itself.
                     for (int p = 0; p <= 5; p++)
                     {
                         target = Player.Instances[Utils.Random.Next(Player.MaxPlayers)];
-                        if (target.Index != player.Index && target.NetPlayer.Enabled && (!Updates.IsIntro || !target.IsTheLocalPlayer) && target.Index != targetPlayer)
+                        if (target.Index != player.Index && target.NetPlayer.Enabled && (!Updates.IsIntro || !target.IsTheLocalPlayer) && target.Index != previousTargetIndex)
                             break;
                     }
                     dontSearchNewTargetUntilFrame = MelradexGame.CurrentFrame + 90;
@@ -236,9 +236,9 @@ namespace BlockBase
         void FindClosestTarget()
         {
             // While the local player has not chosen a loadout, bots ignore them.
-            bool isShooting = !Player.LocalPlayer.LoadOutIsChosen;
+            bool localPlayerChoosingLoadout = !Player.LocalPlayer.LoadOutIsChosen;
 
-            if (SuperHardcorePlayerVersusBots && !Updates.IsIntro && !isShooting)
+            if (SuperHardcorePlayerVersusBots && !Updates.IsIntro && !localPlayerChoosingLoadout)
             {
                 target = Player.LocalPlayer;
                 return;
@@ -252,7 +252,7 @@ namespace BlockBase
             foreach (Player current in Player.Instances)
                 if (current.Index != this.player.Index && !current.Movement.Dead && current.NetPlayer.Enabled)
                     if (Updates.IsIntro ? !current.IsTheLocalPlayer : true)
-                        if (!current.IsTheLocalPlayer || !isShooting)
+                        if (!current.IsTheLocalPlayer || !localPlayerChoosingLoadout)
                         {
                             float dist = Vector3.Distance(this.player.Movement.StateSimulation.position, current.Movement.StateSimulation.position);
                             if (dist < minDistance)
