@@ -54,7 +54,7 @@ namespace BlockBase
         }
 
         /// <summary>
-        /// Picks randomly until the gun is type 0 or the player's loadout choice, so only those two
+        /// Picks randomly until the gun is the mortar or the player's loadout choice, so only those two
         /// are ever held.
         /// </summary>
         public void SwitchGun()
@@ -63,7 +63,7 @@ namespace BlockBase
             {
                 this.gun = (Gun.Type)(Utils.Random.Next(5));
             }
-            while ((int)this.gun != 0 && this.gun != this.player.LoadOutChoice);
+            while (this.gun != Gun.Type.Mortar && this.gun != this.player.LoadOutChoice);
         }
 
         /// <summary>
