@@ -131,7 +131,7 @@ namespace BlockBase
 		{
 			switch (partIndex)
 			{
-				case 1:
+				case Tank.IndexBase:
 					return this.orientationBase;
 				case (int)Updates.MeshIdentifier.TurretHigh:
 					return this.orientationTurret;
@@ -161,7 +161,7 @@ namespace BlockBase
             if (float.IsNaN(amount)) return;
 			// The cannon pitch is limited to about -72 to +49.5 degrees. NaN is rejected first
 			// because Clamp would pass it through.
-			this.rotationCannon = MathHelper.Clamp(this.rotationCannon + amount, -1.2566371f, 0.86483246f);
+			this.rotationCannon = MathHelper.Clamp(this.rotationCannon + amount, Movement.RotationCannonMin, Movement.RotationCannonMax);
 		}
 
         public void Update(bool isStateSimu)
@@ -274,9 +274,9 @@ namespace BlockBase
 
             // Only the authoritative state kills by water, so a network prediction dipping under 1
             // does not trigger a death.
-            if (position.Y < 1 && player.IsNotNetworkPrediction) { player.KilledByWater(); return; }
+            if (position.Y < Movement.WaterDeathThreshold && player.IsNotNetworkPrediction) { player.KilledByWater(); return; }
 
-            float speedFactor = 0.05f;
+            float speedFactor = Movement.LookSpeedDefault;
             if (System.Math.Abs(player.inputLook.X) < 0.7f) LastFrameWithLittleLateralInput = MelradexGame.CurrentFrame;
             // Grows from 0 to 1 over 30 frames of strong sideways look input (|X| >= 0.7), giving
             // up to 2.5x turn speed for held sharp turns.
@@ -348,7 +348,7 @@ namespace BlockBase
 			RotateCannon(lateralMove.Y * speedFactor);
 			
 			Matrix m = this.orientationGuns;
-			Vector3 move = m.Forward * player.inputMove.Y * 0.010000001f + m.Right * player.inputMove.X * 0.010000001f;
+			Vector3 move = m.Forward * player.inputMove.Y * Movement.MoveSpeed + m.Right * player.inputMove.X * Movement.MoveSpeed;
 			move *= 5f;
 			
 			if (player.inputAltitudeDown > 0) velocity.Y -= 0.06f * player.inputAltitudeDown;
@@ -391,11 +391,11 @@ namespace BlockBase
         {
             Vector2 horizontalVelocity = new Vector2(velocity.X, velocity.Z);
             float horizontalSpeed = horizontalVelocity.Length();
-            if (horizontalSpeed > 0.7f) {
+            if (horizontalSpeed > Movement.MaxVeloLen) {
                 // Over the 0.7 cap the speed is set to 0.693, just under it, so the next frame
                 // falls into the damping branch.
                 horizontalVelocity *= 0.693f / horizontalSpeed;
-            } else if (horizontalSpeed < 0.0064f) {
+            } else if (horizontalSpeed < Movement.MinVelo) {
                 horizontalVelocity = Vector2.Zero;
             } else {
                 if (!isAccelerating)
@@ -410,7 +410,7 @@ namespace BlockBase
             {
                 velocity.Y *= 0.693f / altitudeSpeed;
             }
-            else if (altitudeSpeed < 0.0064f)
+            else if (altitudeSpeed < Movement.MinVelo)
             {
                 velocity.Y = 0;
             }
@@ -421,7 +421,7 @@ namespace BlockBase
                 velocity.Y *= 0.93f;
             }
 
-            if (player.Dead && !player.hasDeadTouchedGround) velocity.Y -= 0.05f;
+            if (player.Dead && !player.hasDeadTouchedGround) velocity.Y -= Movement.Gravity;
         }
 
         private void IntegrateVelocity(bool isStateSimu, bool computeCollisionWorld)
