@@ -118,9 +118,9 @@ namespace BlockBase
         public Movement(Player player)
         {
             this.player = player;
-            this.StateSimulation.player = this;
-            this.StatePrevious.player = this;
-            this.StateDisplay.player = this;
+            this.StateSimulation.movement = this;
+            this.StatePrevious.movement = this;
+            this.StateDisplay.movement = this;
         }
 
 		//

@@ -122,7 +122,7 @@ namespace BlockBase
 
                 // Fallback for the intro, a NaN result or any failure: the local player gets a
                 // fixed 45 degree yaw, others a random yaw.
-                if (player.player.IsTheLocalPlayer) return Matrix.CreateRotationY(MathHelper.PiOver4);
+                if (movement.player.IsTheLocalPlayer) return Matrix.CreateRotationY(MathHelper.PiOver4);
                 return Matrix.CreateRotationY(MathHelper.TwoPi * Utils.RandomRatio);
             }
         }
@@ -183,7 +183,7 @@ namespace BlockBase
         {
             Vector3 initPos = this.position;
 
-            if (player.Dead)
+            if (movement.Dead)
             {
                 // While dead, the base is pulled 10% per call back toward world up, then Left and
                 // Forward are rebuilt by cross products to keep the frame orthonormal.
@@ -193,16 +193,16 @@ namespace BlockBase
 
                 if (isStateSimu)
                 {
-                    //we can't use Time.TimeSince(player.DeathTime) > 0.5f , because it changes a part of the time we are in the past and it shv up the result
-                    bool isRotatingToGround = !player.hasDeadTouchedGround;
+                    //we can't use Time.TimeSince(movement.DeathTime) > 0.5f , because it changes a part of the time we are in the past and it shv up the result
+                    bool isRotatingToGround = !movement.hasDeadTouchedGround;
                     // The spin speed ramps up by 0.04 per simulated frame while falling and down
                     // once the ground is hit, staying in [0, 1].
-                    player.deathRotateSpeed = Utils.clampRatio(player.deathRotateSpeed + 0.04f * (isRotatingToGround ? 1 : -1));
+                    movement.deathRotateSpeed = Utils.clampRatio(movement.deathRotateSpeed + 0.04f * (isRotatingToGround ? 1 : -1));
                 }
 
-                RotateBase(Vector3.Up, player.deathRotateSpeed * 0.45f);
+                RotateBase(Vector3.Up, movement.deathRotateSpeed * 0.45f);
 
-                player.hasDeadTouchedGround |= position.Y < 1;
+                movement.hasDeadTouchedGround |= position.Y < 1;
 
                 UpdateVelocityRobot(false, isStateSimu);
                 IntegrateVelocity(isStateSimu, true);
@@ -212,7 +212,7 @@ namespace BlockBase
                 position.Y = Math.Max(position.Y, 0.9f);
 
 
-                if (player.player.IsTheLocalPlayer)
+                if (movement.player.IsTheLocalPlayer)
                 {
                     if (isStateSimu)
                     {
@@ -225,9 +225,9 @@ namespace BlockBase
                         killedByAPlayer = false;
                         cameraPos = MelradexGame.Instance.Camera.Pos;
                         cameraLook = MelradexGame.Instance.Camera.LookDirection;
-                        if (player.DeathKillerLocalIndex != null)
+                        if (movement.DeathKillerLocalIndex != null)
                         {
-                            Player killer = Player.Instances[player.DeathKillerLocalIndex.Value];
+                            Player killer = Player.Instances[movement.DeathKillerLocalIndex.Value];
                             if (killer.NetPlayer.Enabled)
                             {
                                 cameraLook = Vector3.Normalize(killer.Movement.StateDisplay.position - MelradexGame.Instance.Camera.Pos);
@@ -246,12 +246,12 @@ namespace BlockBase
 
                         // Over the first half second after death the camera backs off behind and
                         // above the turret, eased with SmoothStep.
-                        t = Updates.Time.TimeSince(player.DeathTime) / 0.5f;
+                        t = Updates.Time.TimeSince(movement.DeathTime) / 0.5f;
                         if (t < 1)
                         {
 
                             t = MathHelper.SmoothStep(0, 1, t);
-                            cameraPos += (player.StateDisplay.orientationTurret.Backward + Vector3.Up * .5f) * Tank.BoundUp * 0.12f * t;
+                            cameraPos += (movement.StateDisplay.orientationTurret.Backward + Vector3.Up * .5f) * Tank.BoundUp * 0.12f * t;
                         }
 
                         //2. limit effect when near obstacle
@@ -274,14 +274,14 @@ namespace BlockBase
 
             // Only the authoritative state kills by water, so a network prediction dipping under 1
             // does not trigger a death.
-            if (position.Y < Movement.WaterDeathThreshold && player.IsNotNetworkPrediction) { player.KilledByWater(); return; }
+            if (position.Y < Movement.WaterDeathThreshold && movement.IsNotNetworkPrediction) { movement.KilledByWater(); return; }
 
             float speedFactor = Movement.LookSpeedDefault;
-            if (System.Math.Abs(player.inputLook.X) < 0.7f) LastFrameWithLittleLateralInput = MelradexGame.CurrentFrame;
+            if (System.Math.Abs(movement.inputLook.X) < 0.7f) LastFrameWithLittleLateralInput = MelradexGame.CurrentFrame;
             // Grows from 0 to 1 over 30 frames of strong sideways look input (|X| >= 0.7), giving
             // up to 2.5x turn speed for held sharp turns.
             float alphaSharpTurnByAdding = Utils.clampRatio((MelradexGame.CurrentFrame - LastFrameWithLittleLateralInput) / 30f);
-            Vector2 lateralMove = player.inputLook;
+            Vector2 lateralMove = movement.inputLook;
             // Squaring with the sign kept gives finer control near the stick centre: 0.5 becomes
             // 0.25, -0.5 becomes -0.25.
             lateralMove.X = (float)Math.Pow(lateralMove.X, 2) * Math.Sign(lateralMove.X);
@@ -293,7 +293,7 @@ namespace BlockBase
             if (lenLateralMove > mafForLateralMove) lateralMove *= mafForLateralMove / lenLateralMove;
 
 
-            if (!player.player.IsTheLocalPlayer)
+            if (!movement.player.IsTheLocalPlayer)
             {
                 if (previousVelos == null) previousVelos = new List<Vector3>();
                 // Only remote players keep the last 8 velocities, used as BotAverageVelocity for
@@ -303,16 +303,16 @@ namespace BlockBase
             }
 
             //use autolock if activated
-            if (player.player.IsTheLocalPlayer && AutoLock.Instance.Shown)
+            if (movement.player.IsTheLocalPlayer && AutoLock.Instance.Shown)
             {
                 LastFrameHadAutoLock = MelradexGame.CurrentFrame;
                 Vector3 lockedPos = Tank.CenterPosOf(AutoLock.Instance.LockedOnPlayer);
-                Vector3 cannonExitPos = player.CannonExitPos;
-                if (player.player.gun.type != Gun.Type.Railgun)
+                Vector3 cannonExitPos = movement.CannonExitPos;
+                if (movement.player.gun.type != Gun.Type.Railgun)
                 {                
                     float dist = Vector3.Distance(lockedPos, cannonExitPos);
 
-                    if (player.player.gun.type == Gun.Type.Shotgun)
+                    if (movement.player.gun.type == Gun.Type.Shotgun)
                     {
                         //limit shotgun anticipation to visible distance
                         dist = Math.Min(dist, Vertex.Speeds[(int)Updates.MeshIdentifier.GunShotgunBullet] * Vertex.LifeTimes[(int)Updates.MeshIdentifier.GunShotgunBullet]);
@@ -341,18 +341,18 @@ namespace BlockBase
 
 			float lookSensitivity = MenusBlock.RenderCallbacks.Options.LookSensitivity;
 			lookSensitivity *= lookSensitivity;//we want a linear change when using the slider in options 
-			if (!player.player.IsTheLocalPlayer) lookSensitivity = 0.5f; //another robot we see (we want to look at it)
+			if (!movement.player.IsTheLocalPlayer) lookSensitivity = 0.5f; //another robot we see (we want to look at it)
 			// Squared sensitivity in [0, 1] maps the turn factor onto 0.025 to 0.1.
 			speedFactor *= MathHelper.Lerp(0.5f, 2f, lookSensitivity);
 			RotateTurret(-lateralMove.X * speedFactor);
 			RotateCannon(lateralMove.Y * speedFactor);
 			
 			Matrix m = this.orientationGuns;
-			Vector3 move = m.Forward * player.inputMove.Y * Movement.MoveSpeed + m.Right * player.inputMove.X * Movement.MoveSpeed;
+			Vector3 move = m.Forward * movement.inputMove.Y * Movement.MoveSpeed + m.Right * movement.inputMove.X * Movement.MoveSpeed;
 			move *= 5f;
 			
-			if (player.inputAltitudeDown > 0) velocity.Y -= 0.06f * player.inputAltitudeDown;
-			if (player.inputAltitudeUp > 0) velocity.Y += 0.06f * player.inputAltitudeUp;
+			if (movement.inputAltitudeDown > 0) velocity.Y -= 0.06f * movement.inputAltitudeDown;
+			if (movement.inputAltitudeUp > 0) velocity.Y += 0.06f * movement.inputAltitudeUp;
 			
 			velocity += move;
             // Damping is skipped while there is move input so acceleration is not cancelled; the
@@ -399,7 +399,7 @@ namespace BlockBase
                 horizontalVelocity = Vector2.Zero;
             } else {
                 if (!isAccelerating)
-                    horizontalVelocity *= player.Dead && !player.hasDeadTouchedGround ? 0.99f : 0.93f;
+                    horizontalVelocity *= movement.Dead && !movement.hasDeadTouchedGround ? 0.99f : 0.93f;
             }
 
             velocity.X = horizontalVelocity.X;
@@ -415,13 +415,13 @@ namespace BlockBase
                 velocity.Y = 0;
             }
 
-            if (player.inputAltitudeDown < 0.1f && player.inputAltitudeUp < 0.1f)
+            if (movement.inputAltitudeDown < 0.1f && movement.inputAltitudeUp < 0.1f)
             {
                 // Without altitude input, vertical speed falls off 7% per frame.
                 velocity.Y *= 0.93f;
             }
 
-            if (player.Dead && !player.hasDeadTouchedGround) velocity.Y -= Movement.Gravity;
+            if (movement.Dead && !movement.hasDeadTouchedGround) velocity.Y -= Movement.Gravity;
         }
 
         private void IntegrateVelocity(bool isStateSimu, bool computeCollisionWorld)
@@ -453,7 +453,7 @@ namespace BlockBase
                             // A bounce sets the velocity along the surface normal, with 55% of the
                             // speed and at least 0.07, so the tank always leaves the wall.
                             velocity = normal * Math.Max(0.07f, velocity.Length() * 0.55f);
-                            if (normal.Y > 0 && player.Dead) player.hasDeadTouchedGround = true;
+                            if (normal.Y > 0 && movement.Dead) movement.hasDeadTouchedGround = true;
                         }
                     }
                 }
@@ -515,9 +515,9 @@ namespace BlockBase
 
         public float Velo2DLen { get { return new Vector2(this.velocity.X, this.velocity.Z).Length(); } } //used for fuel disturbance
 
-        public Vector3 ComputeCannonExitPosForFiring { get { return player.CannonExitPos; } }
+        public Vector3 ComputeCannonExitPosForFiring { get { return movement.CannonExitPos; } }
 
-        public Movement player;
+        public Movement movement;
 
         private int LastFrameWithLittleLateralInput;
 
