@@ -269,10 +269,10 @@ namespace BlockBase
 						// This is the direction back toward the shooter on the horizontal plane,
 						// taken from the projectile's initial velocity.
 						Vector2 towardsProj = new Vector2(projectileVertex.InitialVelo.X, projectileVertex.InitialVelo.Z) * -1;
-                        float lengthSq = towardsProj.Length();
-                        if (lengthSq > 0)
+                        float length = towardsProj.Length();
+                        if (length > 0)
                         {
-                            double ang = MyMath.AngleRadBetweenVectors(towardsProj / lengthSq, Vector2.Normalize(new Vector2(player.Movement.StateDisplay.orientationTurret.Forward.X, player.Movement.StateDisplay.orientationTurret.Forward.Z)));
+                            double ang = MyMath.AngleRadBetweenVectors(towardsProj / length, Vector2.Normalize(new Vector2(player.Movement.StateDisplay.orientationTurret.Forward.X, player.Movement.StateDisplay.orientationTurret.Forward.Z)));
                             if (ang < 0)
                                 ang += MathHelper.TwoPi;
                             // The integer part is the frame of the hit and the fraction is the
@@ -284,7 +284,7 @@ namespace BlockBase
                         LastFrameLocalPlayerWasHitByNonLethalProj = MelradexGame.CurrentFrame;
 					}
                     
-					if(killer >= 0 && killer < 8 && Player.Instances[killer].IsTheLocalPlayer)
+					if(killer >= 0 && killer < Player.MaxPlayers && Player.Instances[killer].IsTheLocalPlayer)
 					{
                         LastFrameLocalPlayerHitAnyoneWithMG = MelradexGame.CurrentFrame;
 					}
@@ -295,7 +295,7 @@ namespace BlockBase
 					
 					if(type == SpecialBlocks.Vertex.Type.MachineGunProjectile)
 					{
-						posCollision = posStartOfFrame + translationNorm * (float)distance.Value;
+						posCollision = posStartOfFrame + translationNorm * distance.Value;
 	
 						// Only the side that owns this player's health applies damage; a network
 						// prediction of a remote player still reports the hit but keeps its
@@ -305,7 +305,7 @@ namespace BlockBase
 					}
                     else if (type == SpecialBlocks.Vertex.Type.RailgunProjectile)
                     {
-                        posCollision = posStartOfFrame + translationNorm * (float)distance.Value;
+                        posCollision = posStartOfFrame + translationNorm * distance.Value;
 
                         if (IsNotNetworkPrediction)
                             futureHealth -= 49;
@@ -314,7 +314,7 @@ namespace BlockBase
                     }
                     else if (type == SpecialBlocks.Vertex.Type.ShotgunProjectile)
                     {
-                        posCollision = posStartOfFrame + translationNorm * (float)distance.Value;
+                        posCollision = posStartOfFrame + translationNorm * distance.Value;
                         
                         if (IsNotNetworkPrediction)
                             futureHealth -= 50;
