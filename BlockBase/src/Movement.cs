@@ -708,11 +708,11 @@ namespace BlockBase
 			{
                 float projCorrectDegre = 0f;
                 Vector3 projEnd;
-                Vector3 mortarProjVelo = this.StateDisplay.orientationGuns.Forward * SpecialBlocks.Vertex.Speeds[0];//missing move speed. only accurate at halt exit position.
+                Vector3 mortarProjVelo = this.StateDisplay.orientationGuns.Forward * SpecialBlocks.Vertex.Speeds[(int)SpecialBlocks.Vertex.Type.CannonProjectile];//missing move speed. only accurate at halt exit position.
 
                 do
                 {
-                    projEnd = SpecialBlocks.Vertex.ComputePositionProjWithGravity(CannonExitPos, mortarProjVelo, projCorrectDegre, 0);
+                    projEnd = SpecialBlocks.Vertex.ComputePositionProjWithGravity(CannonExitPos, mortarProjVelo, projCorrectDegre, (int)SpecialBlocks.Vertex.Type.CannonProjectile);
                     projCorrectDegre += 0.2f;
 
                 } while (projCorrectDegre < 3 && (projEnd.Y > 0 && !BlockData.LevelData.Current.IsSolid((int)projEnd.X, (int)projEnd.Y, (int)projEnd.Z)));
