@@ -287,10 +287,10 @@ namespace BlockBase
             lateralMove.X = (float)Math.Pow(lateralMove.X, 2) * Math.Sign(lateralMove.X);
             lateralMove.Y = (float)Math.Pow(lateralMove.Y, 2) * Math.Sign(lateralMove.Y);
             lateralMove *= (1 + alphaSharpTurnByAdding * 1.5f);
-            float mafForLateralMove = 1.5f;
+            float maxForLateralMove = 1.5f;
             float lenLateralMove = lateralMove.Length();
             // The boosted look vector is capped at length 1.5, keeping its direction.
-            if (lenLateralMove > mafForLateralMove) lateralMove *= mafForLateralMove / lenLateralMove;
+            if (lenLateralMove > maxForLateralMove) lateralMove *= maxForLateralMove / lenLateralMove;
 
 
             if (!movement.player.IsTheLocalPlayer)
@@ -488,7 +488,7 @@ namespace BlockBase
                 {
                     // Outward speed is scaled by the remaining distance into the band: 50 units
                     // past a border with a 100 band keeps 50%, and from 100 on it drops to 0.
-                    float decelerationRatio = (float)(threshold + smoothRange * sens - currentPos) / smoothRange;
+                    float decelerationRatio = (threshold + smoothRange * sens - currentPos) / smoothRange;
                     decelerationRatio *= Math.Sign(decelerationRatio);
                     float value = relatedVelocity * Math.Max(0, decelerationRatio);
 
