@@ -510,9 +510,9 @@ namespace BlockBase
                     // Update_Serial always takes index 0, so they are launched next.
                     bool insertInPill = (Vector3.Distance(Melradex.MelradexGame.Instance.Camera.Pos, ch.Position) < 100f);
                     if (insertInPill)
-                        DirtyChunks.Insert(0, new DirtyChunk(chunkIndex, 0, 1, RebuildMode.Incremental));
+                        DirtyChunks.Insert(0, new DirtyChunk(chunkIndex, 0, PrioNormal, RebuildMode.Incremental));
                     else
-                        DirtyChunks.Add(new DirtyChunk(chunkIndex, 0, 1, RebuildMode.Incremental));
+                        DirtyChunks.Add(new DirtyChunk(chunkIndex, 0, PrioNormal, RebuildMode.Incremental));
                 }
             }
             // The block is recorded on the chunk even when the chunk was already queued. It is
@@ -545,11 +545,11 @@ namespace BlockBase
             bool mayBeDirty = false;
             // Only the positive side of each axis is tested. With a chunk size of 16, X = 47 gives
             // 48 % 16 == 0 and dirties the +X chunk, while X = 32 dirties nothing.
-            if (chunkOffset.X > 0 && ((int)blockJustChanged.Position.X + 1) % Block.ChunkSize.X == 0)
+            if (chunkOffset.X > 0 && (blockJustChanged.Position.X + 1) % Block.ChunkSize.X == 0)
                 mayBeDirty = true;
-            else if (chunkOffset.Y > 0 && ((int)blockJustChanged.Position.Y + 1) % Block.ChunkSize.Y == 0)
+            else if (chunkOffset.Y > 0 && (blockJustChanged.Position.Y + 1) % Block.ChunkSize.Y == 0)
                 mayBeDirty = true;
-            else if (chunkOffset.Z > 0 && ((int)blockJustChanged.Position.Z + 1) % Block.ChunkSize.Z == 0)
+            else if (chunkOffset.Z > 0 && (blockJustChanged.Position.Z + 1) % Block.ChunkSize.Z == 0)
                 mayBeDirty = true;
             if (mayBeDirty)
             {
