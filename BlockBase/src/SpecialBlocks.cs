@@ -117,10 +117,8 @@ namespace BlockBase
 
             public static Vertex NewCannonProjectile(Vector3 initialPosition, Vector3 initialDirection, float startTime, int shooterLocalIndex)
             {
-                Vector3 veloDir = initialDirection;
-
                 return new Vertex(initialPosition,
-                    veloDir * Speeds[(int)Vertex.Type.CannonProjectile],
+                    initialDirection * Speeds[(int)Vertex.Type.CannonProjectile],
                     PackInfoCollidableProjectile(Vertex.Type.CannonProjectile, shooterLocalIndex),
                     0f,
                     startTime);
