@@ -197,9 +197,7 @@ namespace BlockBase
                     for (int y = co.GetLowerBound(1); y <= upy; y++)
                         for (int z = co.GetLowerBound(2); z <= upz; z++)
                         {
-                            Chunk c = co[x, y, z];
-
-                            c.DisposeGraphicResources();
+                            co[x, y, z].DisposeGraphicResources();
                         }
             }
 
