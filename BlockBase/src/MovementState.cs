@@ -254,7 +254,7 @@ namespace BlockBase
                             cameraPos += (movement.StateDisplay.orientationTurret.Backward + Vector3.Up * .5f) * Tank.BoundUp * 0.12f * t;
                         }
 
-                        //2. limit effect when near obstacle
+                        //limit effect when near obstacle
                         Point3D proposedCameraPoint = Point3D.ConvertFromFloat(position - initPos);
                         Point3D camPoint = Point3D.ConvertFromFloat(cameraPos);
                         // The camera only moves when its block and the neighbour blocks in the
