@@ -143,15 +143,15 @@ namespace BlockBase
 			{
 				if (Melradex.Networking.Utils.LocalNetworkGamer.IsHost)
 				{
-					int num = 0;
-					num += (int)Melradex.Networking.Utils.SimulatedQuality;
-					num += NetGame.FrameBetweenPackets.Index * 8;
-					num += Gun.MGdamage.Index * 64;
+					int packed = 0;
+					packed += (int)Melradex.Networking.Utils.SimulatedQuality;
+					packed += NetGame.FrameBetweenPackets.Index * startFrameBetweenPackets;
+					packed += Gun.MGdamage.Index * startMGdamage;
 
 					if (false == Melradex.Networking.Utils.SessionProperties[IndexDebugSettings].HasValue ||
-						Melradex.Networking.Utils.SessionProperties[IndexDebugSettings].Value != num)
+						Melradex.Networking.Utils.SessionProperties[IndexDebugSettings].Value != packed)
 					{
-						Melradex.Networking.Utils.SessionProperties[IndexDebugSettings] = num;
+						Melradex.Networking.Utils.SessionProperties[IndexDebugSettings] = packed;
 					}
 				}
 				if (false == Melradex.Networking.Utils.SessionProperties[IndexDebugSettings].HasValue)
@@ -159,22 +159,22 @@ namespace BlockBase
 					return;
 				}
 				int value = Melradex.Networking.Utils.SessionProperties[IndexDebugSettings].Value;
-				int num2 = value / 64;
-				value -= num2 * 64;
-				int num3 = value / 8;
-				value -= num3 * 8;
-				int num4 = value;
-				if (Gun.MGdamage.Index != num2)
+				int mgDamageIndex = value / startMGdamage;
+				value -= mgDamageIndex * startMGdamage;
+				int frameBetweenPacketsIndex = value / startFrameBetweenPackets;
+				value -= frameBetweenPacketsIndex * startFrameBetweenPackets;
+				int simulatedQuality = value;
+				if (Gun.MGdamage.Index != mgDamageIndex)
 				{
-					Gun.MGdamage.Index = num2;
+					Gun.MGdamage.Index = mgDamageIndex;
 				}
-				if (NetGame.FrameBetweenPackets.Index != num3)
+				if (NetGame.FrameBetweenPackets.Index != frameBetweenPacketsIndex)
 				{
-					NetGame.FrameBetweenPackets.Index = num3;
+					NetGame.FrameBetweenPackets.Index = frameBetweenPacketsIndex;
 				}
-				if ((int)Melradex.Networking.Utils.SimulatedQuality != num4)
+				if ((int)Melradex.Networking.Utils.SimulatedQuality != simulatedQuality)
 				{
-					Melradex.Networking.Utils.SimulatedQuality = (Melradex.Networking.Utils.NetSimulatedQuality)num4;
+					Melradex.Networking.Utils.SimulatedQuality = (Melradex.Networking.Utils.NetSimulatedQuality)simulatedQuality;
 				}
 			}
 		}
