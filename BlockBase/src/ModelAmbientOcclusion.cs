@@ -219,9 +219,9 @@ namespace BlockBase
 		{
 			get
 			{
-				if (Melradex.Networking.Utils.SessionOK && Melradex.Networking.Utils.SessionProperties[0].HasValue)
+				if (Melradex.Networking.Utils.SessionOK && Melradex.Networking.Utils.SessionProperties[IndexLevel].HasValue)
 				{
-					return Melradex.Networking.Utils.SessionProperties[0].Value;
+					return Melradex.Networking.Utils.SessionProperties[IndexLevel].Value;
 				}
 				return 0;
 			}
@@ -231,7 +231,7 @@ namespace BlockBase
 				{
 					try
 					{
-						Melradex.Networking.Utils.SessionProperties[0] = value;
+						Melradex.Networking.Utils.SessionProperties[IndexLevel] = value;
 					}
 					catch (Exception)
 					{
@@ -244,9 +244,9 @@ namespace BlockBase
 		{
 			get
 			{
-				if (Melradex.Networking.Utils.SessionOK && Melradex.Networking.Utils.SessionProperties[1].HasValue)
+				if (Melradex.Networking.Utils.SessionOK && Melradex.Networking.Utils.SessionProperties[IndexDurationIndex].HasValue)
 				{
-					return Melradex.Networking.Utils.SessionProperties[1].Value;
+					return Melradex.Networking.Utils.SessionProperties[IndexDurationIndex].Value;
 				}
 				return 0;
 			}
@@ -256,7 +256,7 @@ namespace BlockBase
 				{
 					try
 					{
-						Melradex.Networking.Utils.SessionProperties[1] = value;
+						Melradex.Networking.Utils.SessionProperties[IndexDurationIndex] = value;
 					}
 					catch (Exception)
 					{
@@ -269,9 +269,9 @@ namespace BlockBase
 		{
 			get
 			{
-				if (Melradex.Networking.Utils.SessionOK && Melradex.Networking.Utils.SessionProperties[2].HasValue)
+				if (Melradex.Networking.Utils.SessionOK && Melradex.Networking.Utils.SessionProperties[IndexState].HasValue)
 				{
-					return (StateT)Melradex.Networking.Utils.SessionProperties[2].Value;
+					return (StateT)Melradex.Networking.Utils.SessionProperties[IndexState].Value;
 				}
 				return StateT.None;
 			}
@@ -281,7 +281,7 @@ namespace BlockBase
 				{
 					try
 					{
-						Melradex.Networking.Utils.SessionProperties[2] = (int)value;
+						Melradex.Networking.Utils.SessionProperties[IndexState] = (int)value;
 					}
 					catch (Exception)
 					{
@@ -294,9 +294,9 @@ namespace BlockBase
 		{
 			get
 			{
-				if (Melradex.Networking.Utils.SessionOK && Melradex.Networking.Utils.SessionProperties[3].HasValue)
+				if (Melradex.Networking.Utils.SessionOK && Melradex.Networking.Utils.SessionProperties[IndexSecondsRemaining].HasValue)
 				{
-					return Melradex.Networking.Utils.SessionProperties[3].Value;
+					return Melradex.Networking.Utils.SessionProperties[IndexSecondsRemaining].Value;
 				}
 				return 0;
 			}
@@ -306,7 +306,7 @@ namespace BlockBase
 				{
 					try
 					{
-						Melradex.Networking.Utils.SessionProperties[3] = value;
+						Melradex.Networking.Utils.SessionProperties[IndexSecondsRemaining] = value;
 					}
 					catch (Exception)
 					{
@@ -350,7 +350,7 @@ namespace BlockBase
 				}
 				try
 				{
-					Melradex.Networking.Utils.SessionProperties[4] = value;
+					Melradex.Networking.Utils.SessionProperties[IndexSubVersion] = value;
 				}
 				catch (Exception)
 				{

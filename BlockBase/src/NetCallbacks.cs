@@ -110,7 +110,7 @@ namespace BlockBase
             {
                 foreach (AvailableNetworkSession session in Melradex.Networking.Utils.AvailableSessions)
                 {
-                    Int32? version = (Int32?)session.SessionProperties[4];
+                    Int32? version = session.SessionProperties[NetGame.IndexSubVersion];
 
                     if (version.HasValue && version.Value > NetCallbacks.SubVersionProperty)
                         return true;
