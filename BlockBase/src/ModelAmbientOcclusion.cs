@@ -362,8 +362,8 @@ namespace BlockBase
 		{
 			get
 			{
-				int num = NetGame.IsNetworkGame ? (MenusBlock.RenderCallbacks.GameSettings.durationMinutes[NetGame.DurationIndex] * 60) : (60 * (NetGame.IsFreeRoam ? 60 : 5));
-				return Math.Max(0, num - (int)Updates.Time.CurrentTime);
+				int totalSeconds = NetGame.IsNetworkGame ? (MenusBlock.RenderCallbacks.GameSettings.durationMinutes[NetGame.DurationIndex] * 60) : (60 * (NetGame.IsFreeRoam ? 60 : 5));
+				return Math.Max(0, totalSeconds - (int)Updates.Time.CurrentTime);
 			}
 		}
 	}
