@@ -104,7 +104,7 @@ namespace BlockBase
         /// True when any listed session advertises a higher sub-version in property slot 4; slots
         /// without a value are ignored.
         /// </summary>
-        static bool CheckNewerSessionsExit
+        static bool CheckNewerSessionsExist
         {
             get
             {
@@ -183,7 +183,7 @@ namespace BlockBase
                         // one.
                         case Melradex.Networking.Utils.NetworkResult.HostProtocolTooHigh:
                             MenusBlock.ChangeMenu(MenusBlock.IDchooseSession);
-                            NewerVersionFoundInOtherSessions |= CheckNewerSessionsExit;
+                            NewerVersionFoundInOtherSessions |= CheckNewerSessionsExist;
                             break;
 
                         default:
