@@ -135,7 +135,7 @@ namespace BlockBase
             byte b = (byte)messageID;
             // Only the low four bits hold the ID; upper bits carry MG flags, so IDs of 16 or more
             // cannot be combined.
-            if (b >= 16)
+            if (b >= IDbitMG0)
             {
                 Melradex.Utils.BreakDebugger();
                 return b;
@@ -143,16 +143,16 @@ namespace BlockBase
 
             if (messageID == NetCallbacks.MessageID.Sync)
             {
-                if (Player.LocalPlayer.gun.LocalMGshotsMostRecentFirst[0].HasValue) b += 1 << 4;
+                if (Player.LocalPlayer.gun.LocalMGshotsMostRecentFirst[0].HasValue) b += IDbitMG0;
                 if (Player.LocalPlayer.gun.LocalMGshotsMostRecentFirst[1].HasValue)
                 {
                     // A slot is flagged only if the packet interval covers that many frames;
                     // otherwise it is cleared so a stale shot is not sent later.
-                    if (Melradex.Networking.Utils.FrameBetweenSyncPackets < 2) Player.LocalPlayer.gun.LocalMGshotsMostRecentFirst[1] = null; else b += 1 << 5;
+                    if (Melradex.Networking.Utils.FrameBetweenSyncPackets < 2) Player.LocalPlayer.gun.LocalMGshotsMostRecentFirst[1] = null; else b += IDbitMG1;
                 }
                 if (Player.LocalPlayer.gun.LocalMGshotsMostRecentFirst[2].HasValue)
                 {
-                    if (Melradex.Networking.Utils.FrameBetweenSyncPackets < 3) Player.LocalPlayer.gun.LocalMGshotsMostRecentFirst[2] = null; else b += 1 << 6;
+                    if (Melradex.Networking.Utils.FrameBetweenSyncPackets < 3) Player.LocalPlayer.gun.LocalMGshotsMostRecentFirst[2] = null; else b += IDbitMG2;
                 }
             }
             return b;
@@ -163,9 +163,9 @@ namespace BlockBase
             firingMG0 = false; firingMG1 = false; firingMG2 = false;
             // Flags are stripped from the highest bit down; bit 7 is never set by PackMessageID
             // and would be read as bit 6 plus remainder.
-            if (input >= (1 << 6)) { firingMG2 = true; input -= (byte)(1 << 6); }
-            if (input >= (1 << 5)) { firingMG1 = true; input -= (byte)(1 << 5); }
-            if (input >= (1 << 4)) { firingMG0 = true; input -= (byte)(1 << 4); }
+            if (input >= IDbitMG2) { firingMG2 = true; input -= IDbitMG2; }
+            if (input >= IDbitMG1) { firingMG1 = true; input -= IDbitMG1; }
+            if (input >= IDbitMG0) { firingMG0 = true; input -= IDbitMG0; }
             return (NetCallbacks.MessageID)input;
         }
 
