@@ -38,7 +38,7 @@ namespace BlockBase
             packetWriter.Write(DoubleRatioToByte(p.StateSimulation.orientationBase.Forward.Z)); // 1
 
             packetWriter.Write(SingleRatioToShort(p.StateSimulation.rotationTurret / MathHelper.TwoPi)); // 2
-            packetWriter.Write(DoubleRatioToShort(p.StateSimulation.rotationCannon / 0.86483246f)); // 2
+            packetWriter.Write(DoubleRatioToShort(p.StateSimulation.rotationCannon / Movement.RotationCannonMax)); // 2
 
             // Speeds are normalized by 0.7 and clamped, so any component beyond ±0.7 is sent as
             // ±0.7.
@@ -215,7 +215,7 @@ namespace BlockBase
 
             UnpackOrientation(packetReader, ref stateToReadInto.orientationBase);
             stateToReadInto.rotationTurret = SingleRatioFromShort(packetReader.ReadInt16()) * MathHelper.TwoPi;
-            stateToReadInto.rotationCannon = DoubleRatioFromShort(packetReader.ReadInt16()) * 0.86483246f;
+            stateToReadInto.rotationCannon = DoubleRatioFromShort(packetReader.ReadInt16()) * Movement.RotationCannonMax;
             stateToReadInto.ComputeMatrixOtherThanBase();
 
             Vector2 veloHor = new Vector2(DoubleRatioFromShort(packetReader.ReadInt16()), DoubleRatioFromShort(packetReader.ReadInt16())) * 0.7f;
