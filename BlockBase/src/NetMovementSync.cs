@@ -228,14 +228,14 @@ namespace BlockBase
             inputLook = new Vector2(DoubleRatioFromShort(packetReader.ReadInt16()), DoubleRatioFromShort(packetReader.ReadInt16()));
             inputMove = new Vector2(DoubleRatioFromShort(packetReader.ReadInt16()), DoubleRatioFromShort(packetReader.ReadInt16()));
             byte inputAltitude = packetReader.ReadByte();
-            bool deadAndLoadOutIsChosen = false;
-            if (inputAltitude >= 128) { deadAndLoadOutIsChosen = true; inputAltitude -= 128; }
+            bool aliveAndLoadOutIsChosen = false;
+            if (inputAltitude >= 128) { aliveAndLoadOutIsChosen = true; inputAltitude -= 128; }
             senderLocalInstance.Movement.inputLook = inputLook;
             senderLocalInstance.Movement.inputMove = inputMove;
             UnpackInputAltitude(inputAltitude, senderLocalInstance.Movement);
             // Resets the remote death only if the sender reports being alive and more than 0.3 s
             // has passed since the death, ignoring packets sent right around it.
-            if (deadAndLoadOutIsChosen && senderLocalInstance.Movement.Dead && Math.Abs(remoteGameTime - senderLocalInstance.Movement.DeathTime) > 0.3f)
+            if (aliveAndLoadOutIsChosen && senderLocalInstance.Movement.Dead && Math.Abs(remoteGameTime - senderLocalInstance.Movement.DeathTime) > 0.3f)
                 senderLocalInstance.Movement.ResetDeathState();
 
             // Both shot fields are always read when any flag is set, since the writer always sends
