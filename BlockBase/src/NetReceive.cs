@@ -86,11 +86,11 @@ namespace BlockBase
                 if (sender == null)
                     continue;
 
-                bool contactBlocks, contactBlock, witnessRotation;
-                // The first byte also carries the contact and rotation flags that
+                bool firingMG0, firingMG1, firingMG2;
+                // The first byte also carries the machine-gun flags that
                 // NetMovementSync.Read needs later.
                 MessageID packetType = NetMovementSync.UnpackMessageID(packetReader.ReadByte(),
-                    out contactBlocks, out contactBlock, out witnessRotation);
+                    out firingMG0, out firingMG1, out firingMG2);
 
                 float senderGameTime = 0f, secondsSinceSend = 0f;
                 // The sender time must be read before the filter below, so the reader is
@@ -223,7 +223,7 @@ namespace BlockBase
                     sender.Movement.currentSmoothing = 1f;
                     NetMovementSync.Read(packetReader,
                         ref sender.Movement.StateSimulation,
-                        contactBlocks, contactBlock, witnessRotation,
+                        firingMG0, firingMG1, firingMG2,
                         sender, senderGameTime);
 
                     // Prediction
