@@ -164,28 +164,28 @@ namespace BlockBase
                 case MessageID.ACKdeath:
                     // The death time is read first, then the killer id; this order must match the
                     // sender.
-                    float timeReceiveaFiniteDeath = packetReader.ReadSingle();
+                    float timeOfDeath = packetReader.ReadSingle();
                     bool createsBlast = false;
                     // Our own death, or one already applied locally, is not replayed; only then
                     // does a blast count towards the kill effect.
                     if (!gamer.IsLocal && !sender.Movement.Dead)
                     {
-                        sender.Movement.KilledDetectedRemotely(timeReceiveaFiniteDeath);
+                        sender.Movement.KilledDetectedRemotely(timeOfDeath);
                         createsBlast = true;
                     }
 
-                    byte senderID = packetReader.ReadByte();
+                    byte killerID = packetReader.ReadByte();
                     // If no enabled player matches the id, the victim counts as its own killer,
                     // which the notice draws as a suicide.
-                    Player totkill = sender;
+                    Player killer = sender;
                     foreach (Player pl in Player.Instances)
-                        if (pl.NetPlayer.Enabled && pl.NetPlayer.NetGamer.Id == senderID)
-                        { totkill = pl; break; }
+                        if (pl.NetPlayer.Enabled && pl.NetPlayer.NetGamer.Id == killerID)
+                        { killer = pl; break; }
 
-                    NetNotifications.RegisterDeath(sender, totkill);
+                    NetNotifications.RegisterDeath(sender, killer);
                     if (sender.IsTheLocalPlayer)
                         Player.LocalPlayer.NetPlayer.RegisterDeath();
-                    else if ( totkill.IsTheLocalPlayer )
+                    else if ( killer.IsTheLocalPlayer )
                     {
                         Player.LocalPlayer.NetPlayer.RegisterKill();
                         BlockAudio.PlaySFX(BlockAudio.SFXid.Kaching, Player.LocalPlayer);
