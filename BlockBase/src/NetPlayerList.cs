@@ -24,7 +24,7 @@ namespace BlockBase
             IconMic = MelradexGame.ContentManager.Load<Texture2D>("UI/IconMic");
 
             // Sized for 8 rows, each as tall as the menu background.
-            Render = Melradex.Drawing3D_V2.NewRenderTarget(MenusBlock.Background.Width, MenusBlock.Background.Height * 8);
+            Render = Melradex.Drawing3D_V2.NewRenderTarget(MenusBlock.Background.Width, MenusBlock.Background.Height * Player.MaxPlayers);
         }
 
         public static bool RenderUpToDate { set { renderUpToDate = value; } }
@@ -73,11 +73,11 @@ namespace BlockBase
 
                             NetworkGamer ng = p.NetPlayer.NetGamer;
 
-                            string hostStr = Utils.SafeNetName(ng.Gamertag);
+                            string nameStr = Utils.SafeNetName(ng.Gamertag);
 
                             if (Player.LocalPlayer.IsDeveloper && ScreenChoice.ChooseDebug.ShowRemoteVersion)
                             {
-                                hostStr = p.NetPlayer.SubVersionAsChar + "/" + hostStr;
+                                nameStr = p.NetPlayer.SubVersionAsChar + "/" + nameStr;
                             }
 
                             if (ng.IsHost)
@@ -99,7 +99,7 @@ namespace BlockBase
 
                             // Names are cut to 17 characters. The text starts at (10 + w) * 2,
                             // past the host icon and the picture.
-                            MenusBlock.DrawStringOutlined(hostStr.Substring(0, Math.Min(17, hostStr.Length)), MelradexGame.Draw2D.Font,
+                            MenusBlock.DrawStringOutlined(nameStr.Substring(0, Math.Min(17, nameStr.Length)), MelradexGame.Draw2D.Font,
                                 new Vector2((10 + w) * 2, atY), (p.IsTheLocalPlayer) ? Color.Gold : Color.White, 1f, 2, false);
 
 
@@ -217,7 +217,7 @@ namespace BlockBase
                 int framesBetweenPackets = 1;
                 // Picks the smallest interval from 1 to 6 frames whose upload rate fits the limit
                 // for the current gamer count. It stops at 6 even if that still does not fit.
-                for (; framesBetweenPackets < 6 && NetUpdate.ComputeMaxUpRateWithoutVoice(framesBetweenPackets) > NetUpdate.MaxUpRate(Melradex.Networking.Utils.AllGamers.Count); framesBetweenPackets++)
+                for (; framesBetweenPackets < NetUpdate.MaxFBP && NetUpdate.ComputeMaxUpRateWithoutVoice(framesBetweenPackets) > NetUpdate.MaxUpRate(Melradex.Networking.Utils.AllGamers.Count); framesBetweenPackets++)
                 {
                 }
                 NetGame.AutomaticFrameBetweenPackets = framesBetweenPackets;
