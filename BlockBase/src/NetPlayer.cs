@@ -163,7 +163,7 @@ namespace BlockBase
             LatestTimeDeviation = Point.Zero;
             LatestSyncInfoTime = 0;
             // The local slot is marked '2' and remote slots start at '1'.
-            SubVersionAsChar = NetGamer.IsLocal ? '2' : '1';
+            SubVersionAsChar = NetGamer.IsLocal ? NetGame.SubVersionAsChar : '1';
             Reset();
         }
 
