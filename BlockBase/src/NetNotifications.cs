@@ -117,8 +117,8 @@ namespace BlockBase
                     pos.X += GUI.GameplayGUI.NotificationDestRect.Width / 4;
                     // Killer equal to victim means a death without a separate killer, drawn as one
                     // centred name.
-                    bool death = mostRecentEvent.Player == mostRecentEvent.Killer;
-                    if ( !death )
+                    bool suicide = mostRecentEvent.Player == mostRecentEvent.Killer;
+                    if ( !suicide )
                     {
                         MenusBlock.SB.Draw(NetPlayerList.Render, pos, mostRecentEvent.Killer.NetPlayer.SourceRect,
                             Color.White, 0, Vector2.Zero, 0.5f, SpriteEffects.None, 0);
@@ -126,7 +126,7 @@ namespace BlockBase
                     }
                     else
                         pos.Y += GUI.GameplayGUI.NotificationDestRect.Height / 4;
-                    MenusBlock.SB.Draw(IconDeath, pos - Vector2.UnitX * 40 - Vector2.UnitY * (death ? 3 : 10), Color.White);
+                    MenusBlock.SB.Draw(IconDeath, pos - Vector2.UnitX * 40 - Vector2.UnitY * (suicide ? 3 : 10), Color.White);
                     MenusBlock.SB.Draw(NetPlayerList.Render, pos, mostRecentEvent.Player.NetPlayer.SourceRect,
                         Color.White, 0, Vector2.Zero, 0.5f, SpriteEffects.None, 0);
                 }
