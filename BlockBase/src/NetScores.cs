@@ -68,7 +68,7 @@ namespace BlockBase
             int gapLeftName = gapLeft + MenusBlock.Background.Width;
             int gapLeftKills = gapLeftName + 40;
             int gapLeftDeaths = gapLeftKills + 80;
-            int gapLeftLatency = gapLeftDeaths + GapTop;
+            int gapLeftLatency = gapLeftDeaths + 100;
             LabelsRender.Draw(LabelsRender.Type.Kills, new Vector2(gapLeftKills, 66), Color.White);
             LabelsRender.Draw(LabelsRender.Type.Deaths, new Vector2(gapLeftDeaths, 66), Color.White);
             if (NetGame.IsNetworkGame)
@@ -188,8 +188,8 @@ namespace BlockBase
                     type = (Type)((int)type + 1);
                     pos.Y += MelradexGame.Draw2D.FontTitle.LineSpacing;
                 }
-                const int MaxWidth = 7;// names
-                for (int i = 1; i <= MaxWidth; i++)
+                const int BotNamesCount = 7;// names
+                for (int i = 1; i <= BotNamesCount; i++)
                 {
                     MenusBlock.DrawStringOutlined(Bot.Name(i), MelradexGame.Draw2D.FontTitle, pos, Color.White, ValueScale, 2, false);
                     SourceRects[(int)type] = new Rectangle(0, (int)pos.Y, Render.Width, MelradexGame.Draw2D.FontTitle.LineSpacing);
