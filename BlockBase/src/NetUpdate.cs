@@ -49,11 +49,11 @@ namespace BlockBase
 			int packetPerSec = 30 / frameBetweenPacketsValue;
 			
 			// With 7 remotes at 10 packets per second, (50 + 36 + 24) * 7 * 10 = 7700.
-			int mouse = (headerSize + syncSize + mgSize) * remotePlayerCount * packetPerSec;
+			int syncUpRate = (headerSize + syncSize + mgSize) * remotePlayerCount * packetPerSec;
 
 			// Hit : int byte byte byte (7 bytes)
 			int rockets = (headerSize + projectileSize + 7) * remotePlayerCount * packetPerSec + (headerSize + projectileSize) * remotePlayerCount * (int) (1 / Math.Min(0.35f, 0.5f));
-			return Math.Max(mouse, rockets);
+			return Math.Max(syncUpRate, rockets);
 		}
 		public static bool BeenWatchingResultsForAFewSeconds {get{return MelradexGame.CurrentFrame - FirstFrameInPostGame > 150;}}
 		public static void UpdateGameState()
