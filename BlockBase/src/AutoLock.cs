@@ -35,11 +35,11 @@ namespace BlockBase
             Vector3 posTopOfCanonWhenUp = Player.LocalPlayer.Movement.CannonExitPos, 
                 forwardVector = Player.LocalPlayer.Movement.StateDisplay.orientationGuns.Forward,
                 upVector = Player.LocalPlayer.Movement.StateDisplay.orientationGuns.Up,
-                rightVector = Player.LocalPlayer.Movement.StateDisplay.orientationGuns.Left,
+                leftVector = Player.LocalPlayer.Movement.StateDisplay.orientationGuns.Left,
                 posAhead = posTopOfCanonWhenUp + forwardVector;
             // Plane through the cannon exit, spanned by the gun's left and up vectors. Points with
             // negative signed distance count as behind the gun.
-            Plane cutOffPlane = new Plane(posTopOfCanonWhenUp, posTopOfCanonWhenUp + rightVector, posTopOfCanonWhenUp + upVector);
+            Plane cutOffPlane = new Plane(posTopOfCanonWhenUp, posTopOfCanonWhenUp + leftVector, posTopOfCanonWhenUp + upVector);
 
             // Drops a lock whose target became invalid, such as dead, hidden or off screen, and
             // records the frame to delay relocking.
@@ -70,7 +70,7 @@ namespace BlockBase
                 // Distances to the vertical and horizontal planes containing the aim line combine
                 // into an offset from the crosshair axis. For example, 3 and 4 give 5.
                 float distanceFromTheMiddleV = MyMath.DistanceVertexPlane_MyEquation(enemyPos, new Plane(posTopOfCanonWhenUp, posAhead, posTopOfCanonWhenUp + upVector));
-                float distanceFromTheMiddleH = MyMath.DistanceVertexPlane_MyEquation(enemyPos, new Plane(posTopOfCanonWhenUp, posAhead, posTopOfCanonWhenUp + rightVector));
+                float distanceFromTheMiddleH = MyMath.DistanceVertexPlane_MyEquation(enemyPos, new Plane(posTopOfCanonWhenUp, posAhead, posTopOfCanonWhenUp + leftVector));
                 float distanceFromTheMiddle = (float)Math.Sqrt(distanceFromTheMiddleV * distanceFromTheMiddleV + distanceFromTheMiddleH * distanceFromTheMiddleH);
                 if (mindistance < 0 || distanceFromTheMiddle < mindistance)
                 {
