@@ -45,14 +45,14 @@ namespace BlockBase
                 BuildAvatarCB(null);
         }
 
-        public void BuildAvatarCB(IAsyncResult syncResult)
+        public void BuildAvatarCB(IAsyncResult asyncResult)
         {
             try
             {
                 AvatarDescription avatarDesc;
                 // A null result selects the random path. Otherwise the stored
                 // BuildAvatarAsyncObject is ended, not the argument.
-                if (syncResult == null)
+                if (asyncResult == null)
                     avatarDesc = AvatarDescription.CreateRandom();
                 else
                     avatarDesc = AvatarDescription.EndGetFromGamer(BuildAvatarAsyncObject);
@@ -98,7 +98,7 @@ namespace BlockBase
                         avatar.render.World = futurePose;
                         // Shifts each player by an eighth of the body clip per index so riders
                         // don't move in unison. With 400 frames, index 3 starts 150 frames later.
-                        int elapsedFrames = commonAnim + animPrecomputedBody.NbFrames * avatar.player.Index / 8;
+                        int elapsedFrames = commonAnim + animPrecomputedBody.NbFrames * avatar.player.Index / Player.MaxPlayers;
                         // Arm bones come from the hands animation and every other bone from the
                         // body animation.
                         for (int i = 0; i < 71; i++)
