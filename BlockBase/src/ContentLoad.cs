@@ -226,7 +226,7 @@ namespace BlockBase
 
             // Level 99 is requested right after the content-loaded flag is set, through the
             // threaded load event.
-            Updates.CurrentLevelIndex = 99;
+            Updates.CurrentLevelIndex = Updates.IntroLevelIndex;
 	    LevelData.Load_SetThreadedEvent(Updates.CurrentLevelIndex);
 	}
     }
