@@ -79,7 +79,7 @@ namespace BlockBase
 					// The developer gamertag gets the shared face instead of a picture read from
 					// the profile stream.
 					using (System.IO.Stream picture = LocalPlayer.IsDeveloper ? null : sg.GetProfile().GetGamerPicture())
-						LocalPlayerGamerPicture = LocalPlayer.IsDeveloper ? (Texture2D) Flag.MelradexFace : Texture2D.FromStream(MelradexGame.Draw2D.Device, picture); 
+						LocalPlayerGamerPicture = LocalPlayer.IsDeveloper ? Flag.MelradexFace : Texture2D.FromStream(MelradexGame.Draw2D.Device, picture); 
 					
 					// Load gamertag
 					LocalPlayerGamerTag = Utils.SafeNetName(sg.Gamertag);
