@@ -23,9 +23,9 @@ namespace BlockBase
 		/// </summary>
 		static int DecodeUIntFromBytes(byte[] columnInfo, int columnInfoIndex, int numberOfBytes)
         {
-            int result = 0, test = 0;
+            int result = 0, byteOffset = 0;
             for (int i = numberOfBytes - 1; i >= 0; i--)
-                result += columnInfo[columnInfoIndex + test++] * PowersOf2[i * 8];
+                result += columnInfo[columnInfoIndex + byteOffset++] * PowersOf2[i * 8];
 
             return result;
         }
