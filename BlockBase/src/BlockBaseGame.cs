@@ -43,7 +43,7 @@ namespace BlockBase
 			base.Initialize();
 			Draw2D.Font.LineSpacing -= 10;
 			// Pins the main thread to hardware thread 1.
-			Thread.CurrentThread.SetProcessorAffinity (new int[]{1});;
+			Thread.CurrentThread.SetProcessorAffinity (new int[]{1});
 		}
         protected override void LoadContent()
         {            
