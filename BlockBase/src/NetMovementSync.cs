@@ -209,9 +209,9 @@ namespace BlockBase
 
         public static void Read(PacketReader packetReader, ref MovementState stateToReadInto, bool firingMG0, bool firingMG1, bool firingMG2, Player senderLocalInstance, float remoteGameTime)
         {
-            Vector3 packedPosition;
-            UnpackPosition(packetReader.ReadUInt16(), packetReader.ReadUInt16(), packetReader.ReadUInt16(), out packedPosition);
-            stateToReadInto.position = packedPosition;
+            Vector3 position;
+            UnpackPosition(packetReader.ReadUInt16(), packetReader.ReadUInt16(), packetReader.ReadUInt16(), out position);
+            stateToReadInto.position = position;
 
             UnpackOrientation(packetReader, ref stateToReadInto.orientationBase);
             stateToReadInto.rotationTurret = SingleRatioFromShort(packetReader.ReadInt16()) * MathHelper.TwoPi;
@@ -242,11 +242,11 @@ namespace BlockBase
             // both together.
             if (firingMG0 || firingMG1 || firingMG2)
             {
-                Vector3 packedPositionMG1;
-                UnpackPosition(packetReader.ReadUInt16(), packetReader.ReadUInt16(), packetReader.ReadUInt16(), out packedPositionMG1);
+                Vector3 positionMG1;
+                UnpackPosition(packetReader.ReadUInt16(), packetReader.ReadUInt16(), packetReader.ReadUInt16(), out positionMG1);
                 Vector3 dirMG1 = new Vector3(DoubleRatioFromShort(packetReader.ReadInt16()), DoubleRatioFromShort(packetReader.ReadInt16()), DoubleRatioFromShort(packetReader.ReadInt16()));
-                Vector3 packedPositionMG2;
-                UnpackPosition(packetReader.ReadUInt16(), packetReader.ReadUInt16(), packetReader.ReadUInt16(), out packedPositionMG2);
+                Vector3 positionMG2;
+                UnpackPosition(packetReader.ReadUInt16(), packetReader.ReadUInt16(), packetReader.ReadUInt16(), out positionMG2);
                 Vector3 dirMG2 = new Vector3(DoubleRatioFromShort(packetReader.ReadInt16()), DoubleRatioFromShort(packetReader.ReadInt16()), DoubleRatioFromShort(packetReader.ReadInt16()));
 
                 // Shot 0's position is not sent; it is rebuilt from the cannon exit, using field
@@ -255,9 +255,9 @@ namespace BlockBase
                     RoundHighPrecisionPosition(stateToReadInto.ComputeCannonExitPosForFiring),
                     dirMG1 != Vector3.Zero ? dirMG1 : RoundHighPrecisionDirection(stateToReadInto.orientationGuns.Forward),
                     remoteGameTime, 0);
-                if (firingMG1){ NetReceive.RemoteProjectiles.ReceiveAnyProj(SpecialBlocks.Vertex.Type.MachineGunProjectile, senderLocalInstance, packedPositionMG1, dirMG1, remoteGameTime - 1.0f * MelradexGame.FrameTimeSeconds, 1); }
+                if (firingMG1){ NetReceive.RemoteProjectiles.ReceiveAnyProj(SpecialBlocks.Vertex.Type.MachineGunProjectile, senderLocalInstance, positionMG1, dirMG1, remoteGameTime - 1.0f * MelradexGame.FrameTimeSeconds, 1); }
                 if (firingMG2) {
-                    NetReceive.RemoteProjectiles.ReceiveAnyProj(SpecialBlocks.Vertex.Type.MachineGunProjectile, senderLocalInstance, packedPositionMG2, dirMG2, remoteGameTime - 2.0f * MelradexGame.FrameTimeSeconds, 2);
+                    NetReceive.RemoteProjectiles.ReceiveAnyProj(SpecialBlocks.Vertex.Type.MachineGunProjectile, senderLocalInstance, positionMG2, dirMG2, remoteGameTime - 2.0f * MelradexGame.FrameTimeSeconds, 2);
                     // If the previous remote shot was within 8 frames, frames 3 and later of the
                     // interval are filled by blending from shot 2 toward it.
                     if (Updates.Time.TimeSince(senderLocalInstance.NetPlayer.LastRemoteMGproj.Time) < MelradexGame.FrameTimeSeconds * 8)
@@ -267,7 +267,7 @@ namespace BlockBase
                             // With 6 frames per packet, i = 3..5 gives t = 0.25, 0.5, 0.75.
                             float t = (i - 2.0f) / (Melradex.Networking.Utils.FrameBetweenSyncPackets - 2.0f);
                             try { NetReceive.RemoteProjectiles.ReceiveAnyProj(SpecialBlocks.Vertex.Type.MachineGunProjectile, senderLocalInstance,
-                                Vector3.Lerp(packedPositionMG2, senderLocalInstance.NetPlayer.LastRemoteMGproj.Pos, t),
+                                Vector3.Lerp(positionMG2, senderLocalInstance.NetPlayer.LastRemoteMGproj.Pos, t),
                                 Vector3.Normalize(Vector3.Lerp(dirMG2, senderLocalInstance.NetPlayer.LastRemoteMGproj.Dir, t)),
                                 remoteGameTime - i * MelradexGame.FrameTimeSeconds, i);
                             }
