@@ -18,7 +18,7 @@ namespace BlockBase
             if (LevelData.Current == null)
                 return additionalMessage;
 
-            Int32 currentMesh = LevelData.Current.VertexCount;
+            Int32 currentVertexCount = LevelData.Current.VertexCount;
 
             Int32 totalVertexBufferSizeAllocatedGraphic = GraphicsVariableDataSize;
             // Index buffer bytes assume every builder shares builder 0's index size; no buffer
@@ -58,8 +58,8 @@ namespace BlockBase
                 + "GRAPHIC " + PrintBigNumber.Format(totalDataGraphic) + newLine
                 + "MANAGED + GRAPHIC " + PrintBigNumber.Format(GCmem + totalDataGraphic) + newLine
                 + separator
-                + "VERTEX (C/S) " + PrintBigNumber.Format(currentMesh, false) + "/" + PrintBigNumber.Format(Chunk.RuntimeBuilders[0].VertexItemSize) + newLine
-                + "FACE   (C/S) " + PrintBigNumber.Format(currentMesh / Chunk.RuntimeBuilders[0].VertexPerFace, false) + "/" + PrintBigNumber.Format(Chunk.RuntimeBuilders[0].FaceSize) + "" + newLine
+                + "VERTEX (C/S) " + PrintBigNumber.Format(currentVertexCount, false) + "/" + PrintBigNumber.Format(Chunk.RuntimeBuilders[0].VertexItemSize) + newLine
+                + "FACE   (C/S) " + PrintBigNumber.Format(currentVertexCount / Chunk.RuntimeBuilders[0].VertexPerFace, false) + "/" + PrintBigNumber.Format(Chunk.RuntimeBuilders[0].FaceSize) + "" + newLine
                 + separator
                 + "VERTEX BUFFER (used/reserved)" + PrintBigNumber.Format(LevelData.Current.SizeVertexBuffer) + " / " + PrintBigNumber.Format(totalVertexBufferSizeAllocatedGraphic) + newLine
                 + "INDEX BUFFER " + PrintBigNumber.Format(totalIndexBufferSizeAllocatedGraphic) + newLine
