@@ -68,7 +68,7 @@ namespace BlockBase
             int gapLeftName = gapLeft + MenusBlock.Background.Width;
             int gapLeftKills = gapLeftName + 40;
             int gapLeftDeaths = gapLeftKills + 80;
-            int gapLeftLatency = gapLeftDeaths + 100;
+            int gapLeftLatency = gapLeftDeaths + GapTop;
             LabelsRender.Draw(LabelsRender.Type.Kills, new Vector2(gapLeftKills, 66), Color.White);
             LabelsRender.Draw(LabelsRender.Type.Deaths, new Vector2(gapLeftDeaths, 66), Color.White);
             if (NetGame.IsNetworkGame)
