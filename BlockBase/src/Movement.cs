@@ -63,7 +63,7 @@ namespace BlockBase
 		public static bool MoveWithRightThumbStick = false;
 
 		public float DistanceToCam;
-		public static Vector3[] AllPositions = new Vector3[8];
+		public static Vector3[] AllPositions = new Vector3[Player.MaxPlayers];
 
 		public const int MaxHealth = 100;
 

@@ -90,7 +90,7 @@ namespace BlockBase
         private static VertexBufferBinding[] VertexBufferBinding;
         public static readonly Vector3[][] RobotAllColors = new Vector3[][]
         {
-            new Vector3[8], new Vector3[8], new Vector3[8], new Vector3[8],
+            new Vector3[Player.MaxPlayers], new Vector3[Player.MaxPlayers], new Vector3[Player.MaxPlayers], new Vector3[Player.MaxPlayers],
         };
         private static readonly Vector3[] BotRandomColors = new Vector3[]
         {
